@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Telviren.Extrator.Core;
+using Telviren.Extrator.Core.Internals;
+using Telviren.Extrator.Core.Lib;
+
+
+namespace Telviren.Extrator.Worker
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            ConsoleColor defaultBackgroundColor = Console.BackgroundColor;
+
+            Log.UsarWebservicePost(true);
+            Log.setLogCallback((tp, x) => {
+
+
+                // Severity -1 prints on dark red and 1 on dark green, then the original background
+                // is restored; any other value prints uncoloured.
+                switch ((int)tp)
+                {
+                    case -1:
+                        Console.BackgroundColor = ConsoleColor.DarkRed;
+                        Console.WriteLine(x);
+                        Console.BackgroundColor = defaultBackgroundColor;
+                        break;
+                    case 1:
+                        Console.BackgroundColor = ConsoleColor.DarkGreen;
+                        Console.WriteLine(x);
+                        Console.BackgroundColor = defaultBackgroundColor;
+                        break;
+                    default:
+                        Console.WriteLine(x);
+                        break;
+                }
+
+                
+
+            });
+
+            
+            string pCodLoja;
+            int pCodSistema;
+            string pId;
+            string pCaminhoDll;
+            string pCodigoSerial;
+
+            // Fewer than five arguments, or a non-numeric system code, ends the process silently
+            // with nothing reported to the service.
+            try
+            {
+                //Para o caso de ter acentuação em caracteres nomes de campos, usar o código:
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+                pCodLoja = args[0];
+                pCodSistema = Convert.ToInt32(args[1]);
+                pId = args[2];
+                pCaminhoDll = args[3];
+                pCodigoSerial = args[4];
+            }
+            catch
+            {
+                return;
+            }
+
+            DateTime DataInicio = DateTime.Now;
+
+            try
+            {
+                //Fechar as conexões, caso tenham sido criadas pelid externo
+                PoolConexoes.FecharTudo();
+                
+                Webservice_old.SetSerial(pCodigoSerial);
+                Webservice_old.SetDll(pCaminhoDll.Replace(".dll", ""));
+                Webservice_old.SalvarInicio(pCodLoja, pCodSistema, pId);
+
+                object _objSistemaExtrator = null;
+                MethodInfo _initMethod = null;
+                MethodInfo _processarMethod = null;
+                int passo = 0;
+
+                try
+                {
+                    Assembly assembly = System.Reflection.Assembly.LoadFrom(pCaminhoDll);
+
+                    passo++;
+                    // The plug-in's entry type is looked up by the fixed name "Submission#0"; if
+                    // no type has that name this yields null and CreateInstance throws, which is
+                    // reported with the step counter and the list of type names.
+                    Type _typeSistemaExtrator = assembly.GetTypes().Where(z => z.FullName == "Submission#0").FirstOrDefault();
+
+                    passo++;
+                    // The constructor receives a single object[] of two slots, the first
+                    // explicitly null and the second left at its default.
+                    object[] parametros = new object[2];
+                    parametros[0] = (object)null;
+
+                    passo++;
+                    _objSistemaExtrator = Activator.CreateInstance(_typeSistemaExtrator, new object[] { parametros });
+
+                    passo++;
+                    _initMethod = _typeSistemaExtrator.GetMethod("<Initialize>");
+                    _processarMethod = _typeSistemaExtrator.GetMethod("Processar");
+
+                }
+                catch (Exception ex)
+                {
+                    // The assembly is loaded again here only to list its type names in the
+                    // message, so an assembly that fails to load throws from inside this handler.
+                    var types = Assembly.LoadFrom(pCaminhoDll).GetTypes().Select(z => z.FullName);
+                    throw new Exception("Exceção na obtenção do tipo: (Linha " + passo + ") " + ex.Message + " \n " + string.Join("\n", types));
+                }
+
+                // Only a Task that has already faulted by the time Invoke returns is rethrown
+                // here; the task is never awaited, so a later failure inside it goes unnoticed.
+                Task<object> initTask = (Task<object>)_initMethod.Invoke(_objSistemaExtrator, new object[] { });
+
+                if (initTask.IsFaulted || initTask.Exception != null)
+                {
+                    throw initTask.Exception;
+                }
+
+                _processarMethod.Invoke(_objSistemaExtrator, new object[] { pId });
+
+                // Connections are closed before reading the row total, so the count covers
+                // everything the job processed.
+                PoolConexoes.FecharTudo();
+                int contador = PoolConexoes.GetTotalRows();
+                long memoria = Process.GetCurrentProcess().PrivateMemorySize64;
+                long deltaSize = Delta.GetDeltaSize(pId);
+
+                Webservice_old.SalvarSucesso(pCodLoja, pCodSistema, pId, "true", (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds, contador, memoria, deltaSize);
+            }
+            catch (Exception ex)
+            {
+                Exception[] exceptions = null;
+
+                PoolConexoes.FecharTudo();
+                // An exact type check, so a subclass of AggregateException falls to the else
+                // branch and contributes only itself and its first inner exception.
+                if (ex.GetType() == typeof(AggregateException))
+                {
+                    AggregateException ae = (AggregateException)ex;
+
+                    exceptions = new Exception[ae.InnerExceptions.Count];
+                    for (int x = 0; x < ae.InnerExceptions.Count; x++)
+                    {
+                        exceptions[x] = ae.InnerExceptions[x];
+                    }
+                }
+                else
+                {
+                    List<Exception> ex_list = new List<Exception>() { ex };
+
+                    if (ex.InnerException != null)
+                        ex_list.Add(ex.InnerException);
+
+
+                    exceptions = ex_list.ToArray();
+                }
+
+
+
+                // Both branches above always assign the array, so this check never fires.
+                if(exceptions == null)
+                {
+                    exceptions = new Exception[] { ex };
+                }
+                Console.WriteLine(string.Join("\n", exceptions.Select(z => z.Message)));
+                Webservice_old.SalvarErro(pCodLoja, pCodSistema, pId, exceptions, (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds);
+            }
+
+            // The short pause comes before the forced exit, which also ends any background threads
+            // still running.
+            System.Threading.Thread.Sleep(150);
+            Environment.Exit(0);
+        }
+    }
+}
