@@ -19,6 +19,7 @@ using System.Dynamic;
 using Telviren.Extrator.Core;
 using Telviren.Extrator.Core.Drivers;
 using Telviren.Extrator.Core.Internals;
+using Helpers = Telviren.Extrator.Core.Helpers;
 
 /// <summary>
 /// Sends only the rows that changed since the last run, keyed by the configured key columns and

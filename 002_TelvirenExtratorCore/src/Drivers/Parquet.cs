@@ -1,4 +1,3 @@
-using Telviren.Data.Formats;
 using Telviren.Extrator.Core.Lib;
 using Newtonsoft.Json;
 using Parquet;
@@ -74,10 +73,8 @@ namespace Telviren.Extrator.Core.Drivers
         internal void LowLevelWrite(dlg_low_level dlg)
         {
             using (var fileStream = new FileStream(ParquetFile, FileMode.OpenOrCreate, FileAccess.Write))
-            using (var parquetWriter = ParquetWriter.CreateAsync(_parquetSchema, fileStream).Result)
             {
-                parquetWriter.CompressionMethod = CompressionMethod.Gzip;
-                parquetWriter.CompressionLevel = CompressionLevel.Optimal;
+                var parquetWriter = ParquetWriter.CreateAsync(_parquetSchema, fileStream, new ParquetOptions { CompressionMethod = CompressionMethod.Gzip, CompressionLevel = CompressionLevel.Optimal }).Result;
 
                 using (ParquetRowGroupWriter groupWriter = parquetWriter.CreateRowGroup())
                 {
@@ -85,6 +82,7 @@ namespace Telviren.Extrator.Core.Drivers
 
                     dlg(groupWriter);
                 }
+                parquetWriter.DisposeAsync().AsTask().Wait();
             }
         }
 
@@ -96,20 +94,21 @@ namespace Telviren.Extrator.Core.Drivers
         public void LowLevelRead(dlg_low_level_read dlg)
         {
             using (Stream fileStream = System.IO.File.OpenRead(ParquetFile))
-            using (var parquetReader = ParquetReader.CreateAsync(fileStream).Result)
             {
+                var parquetReader = ParquetReader.CreateAsync(fileStream).Result;
                 using (ParquetRowGroupReader groupReader = parquetReader.OpenRowGroupReader(0))
                 {
                     dlg(groupReader, parquetReader.Schema);
                 }
+                parquetReader.DisposeAsync().AsTask().Wait();
             }
         }
 
-        public IList<T> ReadToClass<T>() where T : new()
+        public IList<T> ReadToClass<T>() where T : class, new()
         {
             using (var fileStream = new FileStream(ParquetFile, FileMode.Open, FileAccess.Read))
             {
-                var data = ParquetSerializer.DeserializeAsync<T>(fileStream).Result;
+                var data = ParquetSerializer.DeserializeAsync<T>(fileStream).Result.Data;
 
                 return data;
             }
@@ -147,7 +146,7 @@ namespace Telviren.Extrator.Core.Drivers
                 
                 var parqschema= new ParquetSchema(schema);
 
-                using (var parquetWriter = await ParquetWriter.CreateAsync(parqschema, fileStream))
+                await using (var parquetWriter = await ParquetWriter.CreateAsync(parqschema, fileStream))
                 {
                     int row = 0;
                     int offset = 0;
@@ -188,7 +187,7 @@ namespace Telviren.Extrator.Core.Drivers
                                     if ((data__.GetType() == typeof(DateTime?) || data__.GetType() == typeof(DateTime)) && ((DateTime?)data__).HasValue == true)
                                         dt = ((DateTime?)data__);
                                     else
-                                        dt = Helpers.ParseDate(data__);
+                                        dt = Lib.Helpers.ParseDate(data__);
                                    
                                 }
 
@@ -226,15 +225,15 @@ namespace Telviren.Extrator.Core.Drivers
                                     {
                                         
 
-                                        await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosString[col].ToArray()));
+                                        await groupWriter.WriteAsync(_schema, dadosString[col]);
                                     }
                                     else if(_schema.ClrType == typeof(DateTime))
                                     {
-                                        await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosDate[col].ToArray()));
+                                        await groupWriter.WriteAsync<DateTime>(_schema, dadosDate[col].ToArray());
                                     }
                                     else if(_schema.ClrType == typeof(double))
                                     {
-                                        await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosNumber[col].ToArray()));
+                                        await groupWriter.WriteAsync<double>(_schema, dadosNumber[col].ToArray());
                                     }
 
                                     col++;
@@ -266,15 +265,15 @@ namespace Telviren.Extrator.Core.Drivers
                             {
                                 if (_schema.ClrType == typeof(string))
                                 {
-                                    await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosString[col].ToArray()));
+                                    await groupWriter.WriteAsync(_schema, dadosString[col]);
                                 }
                                 else if (_schema.ClrType == typeof(DateTime))
                                 {
-                                    await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosDate[col].ToArray()));
+                                    await groupWriter.WriteAsync<DateTime>(_schema, dadosDate[col].ToArray());
                                 }
                                 else if (_schema.ClrType == typeof(double))
                                 {
-                                    await groupWriter.WriteColumnAsync(new DataColumn(_schema, dadosNumber[col].ToArray()));
+                                    await groupWriter.WriteAsync<double>(_schema, dadosNumber[col].ToArray());
                                 }
 
                                 col++;
@@ -356,15 +355,17 @@ namespace Telviren.Extrator.Core.Drivers
             
 
             using (Stream fileStream = System.IO.File.OpenRead(ParquetFile))
-            using (var parquetReader = ParquetReader.CreateAsync(fileStream).Result)
             {
+                var parquetReader = ParquetReader.CreateAsync(fileStream).Result;
+                try
+                {
                 for (int i = 0; i < parquetReader.RowGroupCount; i++)
                 {
                     using (var rowGroupReader = parquetReader.OpenRowGroupReader(i))
                     {
                         // Process each column in the row group
 
-                        var columns = parquetReader.Schema.GetDataFields().Select(z => rowGroupReader.ReadColumnAsync(z).Result).ToArray();
+                        var columns = parquetReader.Schema.GetDataFields().Select(z => LerColuna(rowGroupReader, z)).ToArray();
 
                         // The row count is taken from the first column, so a file with no data
                         // fields throws here.
@@ -439,7 +440,38 @@ namespace Telviren.Extrator.Core.Drivers
                         }
                     }
                 }
+                }
+                finally
+                {
+                    parquetReader.DisposeAsync().AsTask().Wait();
+                }
             }
+        }
+
+        /// <summary>
+        /// Uma coluna lida de um row group: o campo e os valores (double?[]/double[], DateTime?[]/DateTime[] ou string[]).
+        /// </summary>
+        private class ColunaLida
+        {
+            public DataField Field;
+            public Array Data;
+        }
+
+        private static ColunaLida LerColuna(ParquetRowGroupReader rowGroupReader, DataField campo)
+        {
+            int n = (int)rowGroupReader.RowCount;
+            Array dados;
+            if (campo.ClrType == typeof(double) && campo.IsNullable)
+            { var a = new double?[n]; rowGroupReader.ReadAsync<double>(campo, a).AsTask().Wait(); dados = a; }
+            else if (campo.ClrType == typeof(double))
+            { var a = new double[n]; rowGroupReader.ReadAsync<double>(campo, a).AsTask().Wait(); dados = a; }
+            else if (campo.ClrType == typeof(DateTime) && campo.IsNullable)
+            { var a = new DateTime?[n]; rowGroupReader.ReadAsync<DateTime>(campo, a).AsTask().Wait(); dados = a; }
+            else if (campo.ClrType == typeof(DateTime))
+            { var a = new DateTime[n]; rowGroupReader.ReadAsync<DateTime>(campo, a).AsTask().Wait(); dados = a; }
+            else
+            { var a = new string[n]; rowGroupReader.ReadAsync(campo, a).AsTask().Wait(); dados = a; }
+            return new ColunaLida { Field = campo, Data = dados };
         }
 
 

@@ -278,7 +278,7 @@ namespace Telviren.Extrator.Core.Drivers
                 c.Run();
             }else{
                 // The returned file is deleted after the send when it exists.
-                string arq = SendTelvirenDW.Inserir(origem, tabela, chaves, overwrite: false, delwhere, tabelareal);
+                string arq = SendTelvirenDW.Inserir(origem, tabela, chaves, delta: false, delwhere, tabelareal);
                 if(File.Exists(arq)){
                     File.Delete(arq);
                 }

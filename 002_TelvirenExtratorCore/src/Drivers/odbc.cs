@@ -231,7 +231,7 @@ namespace Telviren.Extrator.Core.Drivers
                     // Each row is turned into a literal value tuple by Helpers.PreparaComando, so
                     // the '?' placeholders in the template are discarded and one multi-row INSERT
                     // is sent.
-                    vals.Add(Helpers.PreparaComando(row, _MySQLMode: false, _PostgreSQLMode: false));
+                    vals.Add(Helpers.PreparaComando(row, false));
                 }
                 // An empty batch sends nothing but still reports success.
                 if (vals.Count > 0)

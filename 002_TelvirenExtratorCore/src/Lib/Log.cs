@@ -19,7 +19,8 @@ namespace Telviren.Extrator.Core.Lib;
         {
             Info = 0,
             Erro = -1,
-            Sucesso = 1
+            Sucesso = 1,
+            Warning = 2
         }
 
         
@@ -47,13 +48,13 @@ namespace Telviren.Extrator.Core.Lib;
 
         } // SetPrefix( string pref){
 
-        public static void Info(string mensagem, bool usarNet = true, bool debounce = false)
+        public static void Info(string mensagem, bool usarNet = true, bool debounce = false, bool white = false, bool _ConsoleOut = true, bool _FileOut = true)
         {
             
             // The prefix is applied only to Info messages, and before both the file and the remote
             // copy.
             mensagem = string.IsNullOrEmpty(_pref) ? mensagem : _pref + " - " + mensagem; 
-            LogTxt( EnumLog.Info, mensagem );
+            if (_FileOut) LogTxt( EnumLog.Info, mensagem );
             // NaoSalvarLog blocks only the remote send here; the text file and callback still
             // receive the message.
             if ( !NaoSalvarLog & usarNet){
@@ -62,7 +63,8 @@ namespace Telviren.Extrator.Core.Lib;
                 dataUltimoInfo = DateTime.Now;
             }
 
-            CallBackLog?.Invoke( EnumLog.Info, mensagem );
+            // white: a linha sai sem cor (Warning, que os programas imprimem simples).
+            if (_ConsoleOut) CallBackLog?.Invoke( white ? EnumLog.Warning : EnumLog.Info, mensagem );
 
         } // Info(string mensagem, bool usarNet = true, bool debounce = false)     
         public static void UsarWebservicePost(bool v)

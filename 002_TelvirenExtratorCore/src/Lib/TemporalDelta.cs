@@ -121,7 +121,7 @@ namespace Telviren.Extrator.Core.Lib
             catch { return 0; }
         }
 
-        private static void LimparPasta(string fileRoot, string targetFile)
+        private protected static void LimparPasta(string fileRoot, string targetFile)
         {
             string? deltaRoot = Path.GetDirectoryName(fileRoot);
             if (!Directory.Exists(deltaRoot)) return;
@@ -183,9 +183,15 @@ namespace Telviren.Extrator.Core.Lib
         }
         public void Run()
         {
-            Arquivo = GetDeltaFile(Delete, CustomPrefix);
+            Arquivo = ArquivoDelta();
             RunDelta();
         }
+        private protected virtual string ArquivoDelta() => GetDeltaFile(Delete, CustomPrefix);
+
+        /// <summary>
+        /// Data da linha; sem campo de data (Delta, sobre a extração inteira) toda linha entra na janela.
+        /// </summary>
+        private DateTime? DataLinha(object[] t) => dateColumn < 0 ? DateTime.MinValue : Helpers.ToNullableDateTime(t[dateColumn]);
         public bool VerificaExisteDelta()
         {
             if (!System.IO.File.Exists(Arquivo))
@@ -227,6 +233,16 @@ namespace Telviren.Extrator.Core.Lib
             // empty extraction never deletes every row in the window.
             if (TotalLinhas == 0) // Nenhuma linha extraída: nada a alterar
                 return;
+            if (!_permitirUpdate)
+                Alteracoes.Clear();
+            int totalAlteracoes = novaLista.Count + Alteracoes.Count + Exclusoes.Count;
+            // Acima do limite (quantidade e taxa das linhas extraídas) a carga clássica é mais barata que o delta.
+            if (_maxAlteracoes >= 0 && totalAlteracoes > _maxAlteracoes && totalAlteracoes > _taxaAlteracoes * TotalLinhas)
+            {
+                Log.Info($"{totalAlteracoes:N0} alterações passam do limite, executando carga completa");
+                RunClassic();
+                return;
+            }
             Log.Info("Executando delta...");
 
             // The snapshot is saved only when something changed. When nothing changed, the old
@@ -520,7 +536,7 @@ namespace Telviren.Extrator.Core.Lib
             {
                 String chave = BuildChave(t);
 
-                DateTime? x = Helpers.ToNullableDateTime(t[dateColumn]);
+                DateTime? x = DataLinha(t);
 
                 // Only rows with a date inside the window enter the snapshot. Rows with no date or
                 // outside the window are not yielded at all.
@@ -665,7 +681,7 @@ namespace Telviren.Extrator.Core.Lib
                 if (TotalLinhas % 10000 == 0)
                     Log.Info("Verificando alterações " + TotalLinhas.ToString("N0"));
 
-                DateTime? x = Helpers.ToNullableDateTime(t[dateColumn]);
+                DateTime? x = DataLinha(t);
                 if (x == null || x < dtInicio || x > dtFim)
                     continue;
 
@@ -731,7 +747,7 @@ namespace Telviren.Extrator.Core.Lib
                 qtde++;
                 if (qtde % 100_000 == 0)
                     Log.Info("Verificando exclusões " + qtde.ToString("N0"));
-                if (!dctAtualDuplicates.ContainsKey(dltlnr.Key))
+                if (WillRunDelete && !dctAtualDuplicates.ContainsKey(dltlnr.Key))
                 {
                     Exclusoes.Add(dltlnr.Key);
                     // The deletion list is built from a copy, so removing the key from the
@@ -815,6 +831,9 @@ namespace Telviren.Extrator.Core.Lib
         private int _statsDelete = 0;
         private int _updateBatch = 100;
         private bool WillRunDelete = true;
+        private protected bool _permitirUpdate = true;
+        private protected int _maxAlteracoes = -1;
+        private protected double _taxaAlteracoes = 0;
         private StringBuilder chaveBuilder = new StringBuilder();
 
         private bool _desduplicar = false;
