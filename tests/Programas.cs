@@ -36,6 +36,20 @@ public static class Programas
         return (p.HasExited ? p.ExitCode : -1, saida.Result + erro.Result);
     }
 
+    /// <summary>
+    /// Compila o script pelo Compiler e o roda no Worker (relatórios no hub); devolve código e saída.
+    /// </summary>
+    public static (int codigo, string saida) RodarScript(Hub hub, string source, string parametro = "full", int etl = 7)
+    {
+        var pasta = NovaPasta();
+        var codigo = Path.Combine(pasta, "s.csx");
+        File.WriteAllText(codigo, source);
+        var dll = Path.Combine(pasta, "s.dll");
+        var (_, compilacao) = Rodar("Telviren.Extrator.Compiler", null, 120, codigo, dll);
+        Assert.True(File.Exists(dll), compilacao);
+        return Rodar("Telviren.Extrator.Worker", hub.Ambiente(pasta), 300, Guid.NewGuid().ToString("N"), etl.ToString(), parametro, dll, "serial-teste");
+    }
+
     public static Process Iniciar(string programa, IDictionary<string, string> env, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };

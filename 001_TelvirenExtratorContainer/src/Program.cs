@@ -77,6 +77,9 @@ internal class Program
         }
     }
 
+    // SECURITY_URL aponta a verificação de segurança para outro endereço (termina em "/").
+    private static string SecurityUrl => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SECURITY_URL")) ? "https://security-check.example/" : Environment.GetEnvironmentVariable("SECURITY_URL");
+
     private static string GetCommandLine(Process process)
     {
         string cmdline = null;
@@ -114,7 +117,7 @@ internal class Program
 
                     using (var httpClient = new HttpClient())
                     {
-                        HttpResponseMessage response = httpClient.GetAsync("https://security-check.example/security?token=" + serial).Result;
+                        HttpResponseMessage response = httpClient.GetAsync(SecurityUrl + "security?token=" + serial).Result;
                         if (response.IsSuccessStatusCode)
                         {
                             // Only a successful response whose body is exactly "RESTART" ends the

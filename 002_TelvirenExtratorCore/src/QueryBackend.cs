@@ -39,7 +39,7 @@ namespace Telviren.Extrator.Core
                         listParametros.Add(param);
                     }
                 }
-                instance = (listParametros.Count == 0) ? Activator.CreateInstance(tipo) : Activator.CreateInstance(tipo, new object[] { listParametros });
+                instance = (listParametros.Count == 0) ? Activator.CreateInstance(tipo) : Activator.CreateInstance(tipo, listParametros.ToArray());
 
                 var retorno = ProcessaPipeline();
                 var dbDriver = instance as Internals.DatabaseDriver;

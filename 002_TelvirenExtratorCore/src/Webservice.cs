@@ -31,7 +31,8 @@ namespace Telviren.Extrator.Core
         public static DateTime LastTick => lastTick;
         private static DateTime lastTick = DateTime.Now;
         private static string _hash = "";
-        private static string _url = "wss://extractor-hub.example/";
+        // WEBSERVICE_URL aponta o hub websocket para outro endereço.
+        private static string _url => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSERVICE_URL")) ? "wss://extractor-hub.example/" : Environment.GetEnvironmentVariable("WEBSERVICE_URL");
         private static string _mac = null;
         public static string AssemblyVersion => Assembly.GetExecutingAssembly().GetName().Version.ToString();
         public static string MacAddr
@@ -197,6 +198,9 @@ namespace Telviren.Extrator.Core
 
         internal static void Log(string x)
         {
+            // Só com o socket aberto: durante a conexão ou a reconexão, Request esperaria pela mesma
+            // conexão que está registrando o log.
+            if (_conectando || wc == null || !wc.IsRunning) return;
             Request(new Dictionary<string, string>
             {
                 {"rota","log" },

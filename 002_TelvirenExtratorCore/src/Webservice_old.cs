@@ -19,12 +19,15 @@ namespace Telviren.Extrator.Core
         private static string _serial = "";
         private static string _hash = "";
 
-        private static string _url = "https://etl-hub.example/?key=";
+        // WEBSERVICE_OLD_URL aponta o hub HTTP para outro endereço (termina em "/").
+        private static string BaseUrl => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEBSERVICE_OLD_URL")) ? "https://etl-hub.example/" : Environment.GetEnvironmentVariable("WEBSERVICE_OLD_URL");
+
+        private static string _url => BaseUrl + "?key=";
         //URL para buscar informações do datamart
-        private static string _urlgetdm = "https://etl-hub.example/getdm?key=";
+        private static string _urlgetdm => BaseUrl + "getdm?key=";
 
                         //URL para buscar informações de hipas
-                        private static string _urlgethipas = "https://etl-hub.example/gethipas?key=";
+                        private static string _urlgethipas => BaseUrl + "gethipas?key=";
 
         public static int etl_id = 0;
 
@@ -49,7 +52,7 @@ namespace Telviren.Extrator.Core
             try
             {
                 var drJson = new JsonAPI();
-                var json = drJson.Get($"https://etl-hub.example/getat?etl_id={etl_id}&key={_serial}", null);
+                var json = drJson.Get($"{BaseUrl}getat?etl_id={etl_id}&key={_serial}", null);
                 var data = (DateTime)json["DATA"];
                 return data;
             }
@@ -254,7 +257,7 @@ namespace Telviren.Extrator.Core
                 data.Add("versao", AssemblyVersion);
                 data.Add("serial", _serial);
 
-                const string url = "https://etl-hub.example/post";
+                string url = BaseUrl + "post";
                 var resp = await url
                     .WithHeaders(new { content_type = "application/json" })
                     .PostUrlEncodedAsync(data);

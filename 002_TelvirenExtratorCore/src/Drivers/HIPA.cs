@@ -61,6 +61,9 @@ namespace Telviren.Extrator.Core.Drivers
             this.hipaId = id;
         }
 
+        // HIPA_URL aponta a API de formulários para outro endereço (termina em "/").
+        private static string BaseUrl => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("HIPA_URL")) ? "https://v2.formsapi.example/" : Environment.GetEnvironmentVariable("HIPA_URL");
+
         public void SetPageSize(int size)
         {
             max = size;
@@ -71,14 +74,14 @@ namespace Telviren.Extrator.Core.Drivers
             JsonAPI Rest = new JsonAPI();
 
 
-            var returnCollection = Rest.Get($"https://v2.formsapi.example/api/form/etlgetdata/{hipaId}.json?_apitoken={token}&metadata=1", null);
+            var returnCollection = Rest.Get($"{BaseUrl}api/form/etlgetdata/{hipaId}.json?_apitoken={token}&metadata=1", null);
             return ((JArray)((JObject)returnCollection)["metadata"]).Select(z => ((JObject)z)["alias"].ToString()).ToArray();
         }
 
         public IEnumerable<object[]> GetAsObject()
         {
             var metaDados = GetMetaData();
-            var results = Paginate($"https://v2.formsapi.example/api/form/etlgetdata/{hipaId}.json?_apitoken={token}");
+            var results = Paginate($"{BaseUrl}api/form/etlgetdata/{hipaId}.json?_apitoken={token}");
 
             List<object[]> listoffields = new List<object[]>();
 
@@ -106,7 +109,7 @@ namespace Telviren.Extrator.Core.Drivers
         {
             JsonAPI Rest = new JsonAPI();
             string sufix = rawData ? "&rawdata=1" : "";
-            return Paginate($"https://v2.formsapi.example/api/form/data/{hipaId}.json?_apitoken={token}&{sufix}");
+            return Paginate($"{BaseUrl}api/form/data/{hipaId}.json?_apitoken={token}&{sufix}");
         }
 
         public void SetFilters(string filter)

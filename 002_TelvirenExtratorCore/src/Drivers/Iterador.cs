@@ -68,7 +68,12 @@ namespace Telviren.Extrator.Core.Drivers
                                 var dd = dr.GetString(q);
                                 l[q] = Convert.ToDecimal(dd, CultureInfo.InvariantCulture);
                             }catch{
-                                l[q] = dr[q];
+                                // Provedores que não leem números como texto (MySqlConnector): converte o valor.
+                                try{
+                                    l[q] = Convert.ToDecimal(dr[q], CultureInfo.InvariantCulture);
+                                }catch{
+                                    l[q] = dr[q];
+                                }
                             }
                         }else{
                             l[q] = dr[q];

@@ -219,7 +219,7 @@ namespace Telviren.Extrator.Core.Drivers
             {
                 var user = GetUsername();
                 var request = new JsonAPI();
-                var data = (JObject)request.Get("https://bi.datawarehouse.example/api/internal/datawarehousedate/getDate/"+user+"/"+Tabela);
+                var data = (JObject)request.Get((string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL")) ? "https://bi.datawarehouse.example/" : Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL")) + "api/internal/datawarehousedate/getDate/"+user+"/"+Tabela);
                 if (data.ContainsKey("error"))
                 {
                     throw new Exception(data["error"].ToString());

@@ -197,9 +197,8 @@ namespace Telviren.Extrator.Core.Drivers
                     contador_insercao++;
                 }
             }
-            // Sends the last partial batch. If the count is an exact multiple of the stride, this
-            // condition is false and the final full batch in tmp_lst is not sent.
-            if (contador_insercao % i > 0 && contador_insercao > 0)
+            // Sends whatever remains of the last batch.
+            if (tmp_lst.Count > 0)
             {
                 Log.Info((_lstOrigem.GetType() == typeof(System.Collections.Generic.List<object[]>) ? "Inserindo " + contador_insercao.ToString("N0")
                     + " de " + _lstOrigem.Count().ToString("N0") : "Inserindo " + contador_insercao.ToString("N0")), _ConsoleOut: true, _FileOut: false);
