@@ -1,11 +1,15 @@
 using Telviren.Extrator.Core;
 using Telviren.Extrator.Core.Drivers;
 using Telviren.Extrator.Core.Lib;
+using System.IO.Compression;
 
 namespace Telviren.Extrator.Tests;
 
-public class DeltaTests
+public class DeltaTests : IClassFixture<Hub>
 {
+    private readonly Hub hub;
+    public DeltaTests(Hub hub) => this.hub = hub;
+
     public const string ConexaoOracle = "User Id=usuario;Password=senha;Data Source=127.0.0.1:9/XE";
 
     public static void PrepararEtl(int etl)
@@ -58,5 +62,31 @@ public class DeltaTests
         Assert.Equal("A chave CODIGO não existe no datamart", ex.Message);
         ex = Assert.Throws<Exception>(() => Datawarehouse.Insert(new { conexao = ConexaoOracle, tabela = "T", modo = "full", dados = linhas, delta = true }));
         Assert.Equal("Não é possivel fazer um delta sem chaves", ex.Message);
+    }
+
+    [Fact]
+    public void ComSnapshotValidoEscolheDeltaOuCargaClassicaPeloLimite()
+    {
+        hub.UsarNoProcesso(904);
+        PrepararEtl(904);
+        MariaDB.Executar("DROP TABLE IF EXISTS T_DELTA; CREATE TABLE T_DELTA (ID INT)");
+        var arquivo = Delta.GetDeltaFile("full", "");
+        using (var gz = new GZipStream(File.Create(arquivo), CompressionLevel.Optimal)) ProtoBuf.Serializer.Serialize(gz, new DctTemporalDelta { Items = new() });
+        File.WriteAllText(arquivo + ".md5", DeltaUtils.CalculateMD5(arquivo));
+        var linhas = new List<object[]> { new object[] { 1, "a" }, new object[] { 2, "b" } };
+        var logs = new List<string>();
+        Log.setLogCallback((tp, m) => logs.Add(m));
+        try
+        {
+            var ex = Assert.Throws<Exception>(() => Datawarehouse.Insert(new { conexao = ConexaoOracle, tabela = "T_DELTA", modo = "full", dados = linhas, chaves = new[] { "id" } }));
+            Assert.Contains("Oracle connect:", ex.Message);
+            Assert.Contains("Verificando alterações...", logs);
+            Assert.DoesNotContain(logs, l => l.Contains("passam do limite"));
+
+            ex = Assert.Throws<Exception>(() => Datawarehouse.Insert(new { conexao = ConexaoOracle, tabela = "T_DELTA", modo = "full", dados = linhas, chaves = new[] { "id" }, maxalteracoes = 1, taxa = 0.1 }));
+            Assert.Contains("Oracle connect:", ex.Message);
+            Assert.Contains("2 alterações passam do limite, executando carga completa", logs);
+        }
+        finally { Log.setLogCallback(null); }
     }
 }

@@ -57,6 +57,29 @@ public sealed class Hub : IDisposable
         return chave;
     }
 
+    /// <summary>
+    /// Os campos do datamart de um ETL (GET /getdm), como em data/datamart.json.
+    /// </summary>
+    public void Datamart(int etl, string campos)
+    {
+        var arquivo = Path.Combine(Dados, "datamart.json");
+        var dm = JObject.Parse(File.ReadAllText(arquivo));
+        dm[etl.ToString()] = JArray.Parse(campos);
+        File.WriteAllText(arquivo, dm.ToString());
+    }
+
+    /// <summary>
+    /// Aponta o processo de teste (Webservice_old, OracleParquet, HIPA, OracleDB) para este hub.
+    /// </summary>
+    public void UsarNoProcesso(int etl)
+    {
+        foreach (var kv in Ambiente(null)) if (kv.Key != "TMPDIR") Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+        Telviren.Extrator.Core.Webservice_old.etl_id = etl;
+        Telviren.Extrator.Core.Webservice_old.SetSerial("serial-teste");
+        Telviren.Extrator.Core.Webservice_old.SetDll("dll-teste-" + etl);
+        Telviren.Extrator.Core.Webservice_old.ClearDatamartFields();
+    }
+
     public List<JObject> Registros()
     {
         if (!File.Exists(registro)) return new List<JObject>();

@@ -3,7 +3,10 @@
 //  - o hub websocket (/) do Container: lista de extratores por chave, hash da lista, registro de
 //    heartbeat/log/start/sucesso/erro/query, e comandos enviados por POST /command;
 //  - o hub HTTP (Webservice_old): POST /post, GET /getdm, /gethipas, /getat;
-//  - a verificação de segurança (GET /security; POST /security/restart passa a responder RESTART).
+//  - a verificação de segurança (GET /security; POST /security/restart passa a responder RESTART);
+//  - o serviço de carga do OracleParquet (POST /upload, /sendToDatabase, /tableCreation), que
+//    carrega os arquivos Parquet num MariaDB (HUB_MYSQL), e o serviço de datas do warehouse;
+//  - a API de formulários do HIPA (GET /api/form/etlgetdata/{id}.json, /api/form/data/{id}.json).
 // Dados em data/ (ou HUB_DATA); o que recebe é impresso e anexado a HUB_REGISTRO (registro.jsonl).
 // Porta: primeiro argumento ou HUB_PORT (padrão 5080).
 using System.Collections.Concurrent;
@@ -136,11 +139,12 @@ app.MapGet("/getdm", (string etl_id) =>
 app.MapGet("/gethipas", () => Results.Text(LerDados("hipas.json").ToJsonString(), "application/json"));
 
 app.MapGet("/getat", (string etl_id) =>
-    ultimoSucesso.TryGetValue(etl_id ?? "", out var quando)
-        ? Results.Json(new { DATA = quando.ToString("yyyy-MM-ddTHH:mm:ss") })
-        : Results.Json(new { DATA = (string)null }));
+        Results.Text(new JsonObject { ["DATA"] = ultimoSucesso.TryGetValue(etl_id ?? "", out var quando) ? quando.ToString("yyyy-MM-ddTHH:mm:ss") : null }.ToJsonString(), "application/json"));
 
 app.MapGet("/security", () => Results.Text(reiniciar ? "RESTART" : "OK"));
 app.MapPost("/security/restart", () => { reiniciar = true; return Results.Text("RESTART"); });
+
+Carga.Mapear(app, Environment.GetEnvironmentVariable("HUB_MYSQL") ?? "Server=127.0.0.1;Port=3306;Database=telviren;User=telviren;Password=telviren;");
+Formularios.Mapear(app, () => LerDados("formularios.json"));
 
 app.Run();
