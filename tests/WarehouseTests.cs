@@ -58,6 +58,7 @@ public class WarehouseTests : IClassFixture<Hub>
     public void DeltaComChavesEnviaSoAsMudancasEFazCargaCompletaSeATabelaForRecriada()
     {
         MariaDB.Executar("DROP TABLE IF EXISTS DELTA_DW");
+        foreach (var f in Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Delta")).GetFiles("50_*")) f.Delete();
         var linhas = Dados();
         TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, dados = linhas });
         Assert.Equal(3, Tabela("DELTA_DW").Length);

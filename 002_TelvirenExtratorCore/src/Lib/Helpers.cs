@@ -513,9 +513,9 @@ namespace Telviren.Extrator.Core.Lib
                 {
                     while (ultData < data)
                     {
-                        // Each filler copies the current row, not the previous balance, with only
-                        // the date changed.
-                        var dummy = (object[])x.Clone();
+                        // Each filler copies the previous balance, as CompletarGapsEstoque does,
+                        // with only the date changed.
+                        var dummy = (object[])UltimoSaldo[chave].Clone();
                         dummy[indiceData] = ultData;
                         yield return dummy;
 
