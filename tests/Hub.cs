@@ -36,7 +36,7 @@ public sealed class Hub : IDisposable
         throw new Exception("Hub não iniciou");
     }
 
-    private static int PortaLivre()
+    public static int PortaLivre()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
