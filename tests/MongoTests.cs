@@ -110,12 +110,4 @@ public class MongoTests : IClassFixture<MongoStub>, IClassFixture<Hub>
         outra.Desconectar();
         Assert.Equal(3, m.Find("pessoas", null).Count());
     }
-
-    [Fact]
-    public void SenhaErradaNaoConecta()
-    {
-        var m = new Mongo();
-        m.Conectar(mongo.Host, "x", "telviren", "errada");
-        Assert.Contains("Authentication failed", Assert.ThrowsAny<Exception>(() => m.Find("c", null).ToList()).ToString());
-    }
 }

@@ -9,6 +9,8 @@ static class Carga
 {
     private record Envio(string Arquivo, string Tabela, bool Delta, string[] Chaves);
     private static readonly ConcurrentDictionary<string, Envio> envios = new();
+    // tableName → realTableName dos envios: a data de criação é pedida pelo tableName.
+    private static readonly ConcurrentDictionary<string, string> tabelasReais = new(StringComparer.OrdinalIgnoreCase);
 
     public static void Mapear(WebApplication app, string conexao)
     {
@@ -24,6 +26,7 @@ static class Carga
             if (linhas.ToString() != form["totalRows"].ToString())
                 return Results.Json(new { error = $"O arquivo tem {linhas} linhas, mas totalRows é {form["totalRows"]}" });
             var tabela = string.IsNullOrEmpty(form["realTableName"]) ? form["tableName"].ToString() : form["realTableName"].ToString();
+            tabelasReais[form["tableName"].ToString()] = tabela;
             envios[id] = new Envio(arquivo, tabela, form["isDelta"] == "1", form["deltaKeys"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries));
             return Results.Json(new { id });
         });
@@ -49,7 +52,7 @@ static class Carga
         app.MapPost("/tableCreation", async (HttpRequest req) =>
         {
             var form = await req.ReadFormAsync();
-            var criada = await DataCriacao(conexao, form["tableName"]);
+            var criada = await DataCriacao(conexao, tabelasReais.GetValueOrDefault(form["tableName"].ToString(), form["tableName"]));
             return criada == null ? Results.Json(new { error = "Tabela " + form["tableName"] + " não existe" })
                 : Results.Json(new { creation_date = criada.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss") });
         });
