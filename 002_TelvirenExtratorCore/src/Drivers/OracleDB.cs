@@ -197,6 +197,9 @@ namespace Telviren.Extrator.Core.Drivers
             return separador_login;
         }
 
+        // DATAWAREHOUSE_URL aponta o serviço de datas do warehouse para outro endereço (termina em "/").
+        private static string DatawarehouseUrl => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL")) ? "https://bi.datawarehouse.example/" : Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL");
+
         public DateTime GetCreatedDate(string Tabela)
         {
             Tabela = Tabela.ToUpper();
@@ -219,7 +222,7 @@ namespace Telviren.Extrator.Core.Drivers
             {
                 var user = GetUsername();
                 var request = new JsonAPI();
-                var data = (JObject)request.Get((string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL")) ? "https://bi.datawarehouse.example/" : Environment.GetEnvironmentVariable("DATAWAREHOUSE_URL")) + "api/internal/datawarehousedate/getDate/"+user+"/"+Tabela);
+                var data = (JObject)request.Get(DatawarehouseUrl + "api/internal/datawarehousedate/getDate/"+user+"/"+Tabela);
                 if (data.ContainsKey("error"))
                 {
                     throw new Exception(data["error"].ToString());
