@@ -455,15 +455,11 @@ namespace Telviren.Extrator.Core
                 {
                     // Queue has no way to insert at the front, so it is rebuilt with the priority
                     // item first. Fila is replaced, not changed in place.
-                    var newF = new Queue<ModelFila>();
-                    newF.Enqueue(fi);
-                    foreach (var fp in Fila)
-                        newF.Enqueue(fp);
-
-                    this.Fila = newF;
+                    lock (this) this.Fila = new Queue<ModelFila>(this.Fila.Prepend(fi));
                 }
                 else
-                    Fila.Enqueue(fi);
+                    // Também substituída: o heartbeat e o timer percorrem a fila em outras threads.
+                    lock (this) this.Fila = new Queue<ModelFila>(this.Fila.Append(fi));
 
                 // Reports the new queue state to the web service at once.
                 this.EnviarFila();
@@ -481,7 +477,8 @@ namespace Telviren.Extrator.Core
             {
                 this.FilaRodando = true;
 
-                var model = this.Fila.Dequeue();
+                ModelFila model;
+                lock (this) { model = this.Fila.Peek(); this.Fila = new Queue<ModelFila>(this.Fila.Skip(1)); }
                 this.RodandoAtual = model;
 
                 // Runs on the timer thread and blocks until the job finishes; the next tick's
