@@ -113,6 +113,8 @@ public class ArquivosTests : IClassFixture<Hub>
         var lista = api.ParseList(new JArray(hipas, new JObject { ["forms"] = new JArray() }), new[] { "token", "forms.0.NOME", "forms.0.ID" });
         Assert.Equal(new object[] { "token-exemplo", "Visitas", "10" }, lista[0]);
         Assert.Equal(new object[] { null, null, null }, lista[1]);
+        var itens = JArray.Parse("[{\"id\":1,\"cliente\":{\"nome\":\"Ana\"}},{\"id\":2,\"cliente\":null}]");
+        Assert.Equal(new object[] { 2L, null }, api.ParseList(itens, new[] { "id", "cliente.nome" })[1]);
         Assert.Equal("token-exemplo", api.GetAsync(hub.Url + "gethipas").Result["token"].ToString());
         Assert.Equal(5, api.get<Pagina>(hub.Url + "api/form/data/10.json?pagina=1&max=10").records);
 

@@ -37,7 +37,15 @@ public class DeltaTests : IClassFixture<Hub>
         Assert.False(File.Exists(antigo));
         Assert.Equal(10, Delta.GetDeltaSize("full"));
         Assert.True(Datawarehouse.ExisteDeltaIncremental());
+
+        var outroEtl = Path.Combine(pasta, "d1901_full_h.pb.gz");
+        File.WriteAllBytes(outroEtl, new byte[7]);
+        var unico = Delta.GetDeltaFile("", "-");
+        File.WriteAllBytes(unico, new byte[5]);
+        Assert.Equal(15, Delta.GetDeltaSize("full"));
         File.Delete(arquivo);
+        File.Delete(outroEtl);
+        File.Delete(unico);
     }
 
     [Fact]

@@ -50,6 +50,7 @@ public class ODBCTests : IClassFixture<Hub>
         db.Conectar(MariaDB.ConexaoOdbc);
         db.IniciaTransacao();
         db.Executar("DELETE FROM produtos_odbc");
+        Assert.Empty(db.Query("select * from produtos_odbc"));
         db.Inserir(new List<object[]> { new object[] { 9, "x", 1.5, new DateTime(2024, 1, 1) } }, "produtos_odbc");
         Assert.True(db.Rollback());
         Assert.Equal(3, db.Query("select * from produtos_odbc").Count());

@@ -71,7 +71,7 @@ namespace Telviren.Extrator.Core.Drivers {
                     JToken current_ = item[paths_nav[0]];
                     if(paths_nav.Length > 1){
                         for(int x = 1; x < (paths_nav.Length); x++){
-                            if(current_ != null){
+                            if(current_ != null && current_.Type != JTokenType.Null){
                                 current_ = paths_nav[x] == "0" ? current_.Count() == 0 ? null : current_[0] : current_[paths_nav[x]];
                             }
                         }

@@ -111,7 +111,7 @@ namespace Telviren.Extrator.Core.Drivers
                 {
                     throw new Exception("Tentativa de fazer query com banco de dados deconectado!");
                 }
-                var cmd = new OdbcCommand(query, _conn);
+                var cmd = _trans == null ? new OdbcCommand(query, _conn) : new OdbcCommand(query, _conn, _trans);
                 // Zero means no command timeout.
                 cmd.CommandTimeout = 0;
                 var reader = cmd.ExecuteReader();

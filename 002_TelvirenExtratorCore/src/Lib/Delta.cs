@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Telviren.Extrator.Core.Lib
 {
@@ -57,15 +58,16 @@ namespace Telviren.Extrator.Core.Lib
         }
 
         /// <summary>
-        /// Bytes dos snapshots deste ETL para o modo; qualquer falha conta 0.
+        /// Bytes dos snapshots deste ETL que uma carga no modo usa (o do modo e o único,
+        /// d{custom}{etl}__); qualquer falha conta 0.
         /// </summary>
         public static new long GetDeltaSize(string modo)
         {
             try
             {
-                string trecho = Webservice_old.GetEtlID() + "_" + NomeModo(modo) + "_";
+                var nome = new Regex(@"^d(.*\D)?" + Webservice_old.GetEtlID() + "_(" + Regex.Escape(NomeModo(modo)) + ")?_");
                 return Directory.GetFiles(PastaDelta(), "d*.pb.gz")
-                    .Where(x => Path.GetFileName(x).Contains(trecho))
+                    .Where(x => nome.IsMatch(Path.GetFileName(x)))
                     .Sum(x => new FileInfo(x).Length);
             }
             catch { return 0; }
