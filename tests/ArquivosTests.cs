@@ -54,6 +54,10 @@ public class ArquivosTests : IClassFixture<Hub>
         Assert.Equal(new object[] { "1", "Ana; Maria", 1234.56, new DateTime(2024, 1, 5), "A" }, linhas[0]);
         Assert.Equal(new object[] { "2", "Bia", 0.0, null, "B" }, linhas[1]);
 
+        var curta = new CSV(Arquivo("1;a;x\n2\n"));
+        curta.Delimitador(";");
+        Assert.Equal(new[] { "1|a", "2" }, curta.IgnorarColuna(2).Carregar().Select(l => string.Join("|", l)));
+
         var semAspas = new CSV(Arquivo("\"a\",b\n"));
         semAspas.EmAspas(false);
         Assert.Equal(new object[] { "\"a\"", "b" }, semAspas.Carregar().Single());
@@ -85,6 +89,7 @@ public class ArquivosTests : IClassFixture<Hub>
         using (var pacote = new ExcelPackage(new FileInfo(caminho)))
         {
             pacote.Workbook.Worksheets.Add("Capa").Cells["A1"].Value = "capa";
+            pacote.Workbook.Worksheets.Add("Vazia");
             var aba = pacote.Workbook.Worksheets.Add("Dados");
             aba.Cells["A1"].Value = "id"; aba.Cells["B1"].Value = "nome"; aba.Cells["C1"].Value = "extra";
             aba.Cells["A2"].Value = 1; aba.Cells["B2"].Value = "Ana";
@@ -100,6 +105,8 @@ public class ArquivosTests : IClassFixture<Hub>
 
         excel.SelecionarAba(0);
         Assert.Equal("capa", excel.Carregar(1, 1).Single()[0]);
+        excel.SelecionarAba("Vazia");
+        Assert.Empty(excel.Carregar(1, 1));
         Assert.Equal("Aba não selecionada para o objeto excel", Assert.Throws<Exception>(() => new Excel(caminho).Carregar(1, 1)).Message);
     }
 

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Telviren.Extrator.Core;
 using Telviren.Extrator.Core.Drivers;
 using Telviren.Extrator.Core.Internals;
@@ -116,6 +117,7 @@ public class BibliotecaTests
         Webservice_old.ClearDatamartFields();
         Webservice_old.AddDatamartField("NOME", "STRING", 3);
         Assert.Equal("('abc')", Helpers.PreparaComando(new object[] { "abcdef" }, true));
+        Assert.Equal("('aa')", Helpers.PreparaComando(new object[] { "aação" }, true));
         Webservice_old.ClearDatamartFields();
     }
 
@@ -129,6 +131,17 @@ public class BibliotecaTests
         Assert.Contains("'VALOR' deveria receber um número decimal", Assert.Throws<Exception>(() => Helpers.DoubleFromObject("x", campo)).Message);
         Assert.Equal(2.25m, Helpers.DecimalFromObject("2.25", campo));
         Assert.Equal(4m, Helpers.DecimalFromObject(4, campo));
+        var cultura = CultureInfo.CurrentCulture;
+        var virgula = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        virgula.NumberFormat.NumberDecimalSeparator = ",";
+        virgula.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = virgula;
+        try
+        {
+            Assert.Equal(1.5, Helpers.DoubleFromObject("1.5", campo));
+            Assert.Equal(2.25m, Helpers.DecimalFromObject("2.25", campo));
+        }
+        finally { CultureInfo.CurrentCulture = cultura; }
         Assert.Throws<Exception>(() => Helpers.DecimalFromObject("x", campo));
         Assert.Equal(new DateTime(2024, 1, 2), Helpers.DateFromObject("2024-01-02", campo));
         Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), Helpers.DateFromObject("2024-01-02 03:04:05", campo));

@@ -14,10 +14,14 @@ public class ContainerTests : IClassFixture<Hub>
     public void IniciaComAChaveDoAmbienteEConecta()
     {
         var chave = hub.NovaChave("ambiente", ScriptOk);
-        using var c = new Container(hub, chave);
+        var tmp = Programas.NovaPasta();
+        var alheio = Path.Combine(tmp, "de-outro-programa.txt");
+        File.WriteAllText(alheio, "x");
+        using var c = new Container(hub, new Dictionary<string, string> { ["CHAVE_ACESSO"] = chave, ["TMPDIR"] = tmp });
         c.Esperar("-- Conectado --");
         c.Esperar("Container iniciado!");
         hub.Esperar(r => r["key"]?.ToString() == chave && r["rota"]?.ToString() == "heartbeat");
+        Assert.True(File.Exists(alheio));
     }
 
     [Fact]
@@ -83,6 +87,11 @@ public class ContainerTests : IClassFixture<Hub>
         using var c2 = new Container(hub, new Dictionary<string, string>(), quebrado, "43", "full");
         var erroCompilacao = hub.Esperar(r => r["key"]?.ToString() == quebrado && r["rota"]?.ToString() == "erro");
         Assert.Contains("Cannot implicitly convert type 'string' to 'int'", erroCompilacao["erro"].ToString());
+        Assert.DoesNotContain("$", erroCompilacao["erro"].ToString());
+
+        var saidaDeErro = hub.NovaChave("stderr", "void Processar(string parametro) { Console.Error.Write(new string('e', 200000)); }", id: 44);
+        using var c3 = new Container(hub, new Dictionary<string, string>(), saidaDeErro, "44", "full");
+        Assert.Contains("eeee", hub.Esperar(r => r["key"]?.ToString() == saidaDeErro && r["rota"]?.ToString() == "erro")["erro"].ToString());
     }
 
     [Fact]

@@ -11,11 +11,12 @@ public sealed class MongoStub : IDisposable
 {
     public readonly int Porta = Hub.PortaLivre();
     public string Host => "127.0.0.1:" + Porta;
+    public const string Senha = "tel@viren:1/2";
     private readonly Process processo;
 
     public MongoStub()
     {
-        processo = Programas.Iniciar(Path.Combine("stubs", "Mongo", "Telviren.Stub.Mongo"), null, Porta.ToString());
+        processo = Programas.Iniciar(Path.Combine("stubs", "Mongo", "Telviren.Stub.Mongo"), new Dictionary<string, string> { ["MONGO_SENHA"] = Senha }, Porta.ToString());
         processo.OutputDataReceived += (_, _) => { };
         processo.BeginOutputReadLine();
         for (int i = 0; i < 100; i++)
@@ -28,7 +29,7 @@ public sealed class MongoStub : IDisposable
     public Mongo Conectar(string banco)
     {
         var m = new Mongo();
-        m.Conectar(Host, banco, "telviren", "telviren");
+        m.Conectar(Host, banco, "telviren", Senha);
         return m;
     }
 
@@ -79,7 +80,7 @@ public class MongoTests : IClassFixture<MongoStub>, IClassFixture<Hub>
                 var db = new MySQL();
                 db.Conectar("{{MariaDB.Conexao}}");
                 var m = new Mongo();
-                m.Conectar("{{mongo.Host}}", "worker", "telviren", "telviren");
+                m.Conectar("{{mongo.Host}}", "worker", "telviren", "{{MongoStub.Senha}}");
                 m.Inserir<Produto>(db.Query("select nome, valor from produtos_mongo order by id"), "produtos", dr => new Produto { Nome = dr.GetString(0), Valor = dr.GetDecimal(1) });
                 Console.WriteLine("mongo=" + string.Join(",", m.Query("produtos", new[] { "Nome" }).Select(l => l[0])));
             }

@@ -46,10 +46,21 @@ public class ParquetTests
     public void EscreveELeClasses()
     {
         var p = new ParquetDriver(Caminho());
+        p.WriteFromClass(Enumerable.Range(0, 50).Select(i => new Item { Nome = "antigo" + i, Valor = i }));
         var schema = p.WriteFromClass(new[] { new Item { Nome = "a", Valor = 1.5 }, new Item { Nome = "b" } });
         Assert.Equal(new[] { "Nome", "Valor" }, schema.GetDataFields().Select(f => f.Name));
         var lidos = p.ReadToClass<Item>();
         Assert.Equal(new[] { "a:1.5", "b:" }, lidos.Select(i => i.Nome + ":" + i.Valor));
+    }
+
+    [Fact]
+    public void CampoExtraInteiroEscritoELido()
+    {
+        var p = new ParquetDriver(Caminho());
+        p.SetSchema("nome varchar2");
+        p.AddExtraField(new DataField<int>("QTD", true));
+        p.Write(new List<object[]> { new object[] { "a", 3 }, new object[] { "b", null } });
+        Assert.Equal(new[] { "a|3", "b|" }, p.Read().Select(l => string.Join("|", l)));
     }
 
     [Fact]

@@ -17,6 +17,12 @@ public class ProgramasTests
         var (cod, saidaWorker) = Programas.Rodar("Telviren.Extrator.Worker", null, 120, "guid", "1", "full", dll, "serial");
         Assert.Equal(0, cod);
         Assert.Contains("rodou full 3", saidaWorker);
+
+        File.WriteAllText(codigo, "await System.Threading.Tasks.Task.Delay(500);\nthrow new Exception(\"falha na inicialização\");\nvoid Processar(string parametro) { Console.WriteLine(\"processou\"); }");
+        Programas.Rodar("Telviren.Extrator.Compiler", null, 120, codigo, dll);
+        (_, saidaWorker) = Programas.Rodar("Telviren.Extrator.Worker", null, 120, "guid", "1", "full", dll, "serial");
+        Assert.Contains("falha na inicialização", saidaWorker);
+        Assert.DoesNotContain("processou", saidaWorker);
     }
 
     [Fact]

@@ -41,8 +41,8 @@ public class WarehouseTests : IClassFixture<Hub>
     {
         MariaDB.Executar("DROP TABLE IF EXISTS OPCOES_DW; DROP TABLE IF EXISTS OPCOES_REAL");
         TelvirenDW.Insert(new { modo = "Full", tabela = "OPCOES_DW", dados = Dados() });
-        TelvirenDW.Insert(new { modo = "Full", tabela = "OPCOES_DW", dados = Dados(), dontDelete = true, map = (dlg_map)(l => (int)l[0] == 1 ? l : null) });
-        Assert.Equal(new[] { "1|Ana|2024-01-10|5.5", "1|Ana|2024-01-10|5.5", "2|Bia|2024-02-10|7", "3|Caio|2024-02-20|" }, Tabela("OPCOES_DW"));
+        TelvirenDW.Insert(new { modo = "Full", tabela = "OPCOES_DW", dados = Dados(), dontDelete = true, map = (dlg_map)(l => (int)l[0] == 1 ? new object[] { l[0], "mapeada", l[2], l[3] } : null) });
+        Assert.Equal(new[] { "1|Ana|2024-01-10|5.5", "1|mapeada|2024-01-10|5.5", "2|Bia|2024-02-10|7", "3|Caio|2024-02-20|" }, Tabela("OPCOES_DW"));
 
         TelvirenDW.Insert(new { modo = "Full", tabela = "OPCOES_DW", dados = Dados().Take(1), FilterDelete = "\"CODIGO\" = 1" });
         Assert.Equal(new[] { "1|Ana|2024-01-10|5.5", "2|Bia|2024-02-10|7", "3|Caio|2024-02-20|" }, Tabela("OPCOES_DW"));
@@ -70,10 +70,19 @@ public class WarehouseTests : IClassFixture<Hub>
         TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, dados = linhas });
         Assert.Equal(new[] { "1|Ana Maria|2024-01-10|5.5", "3|Caio|2024-02-20|", "4|Duda|2024-03-01|2", "99|fora do delta||" }, Tabela("DELTA_DW"));
 
+        linhas.Add(new object[] { null, "sem código", new DateTime(2024, 4, 1), 3 });
+        TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, dados = linhas });
+        linhas.RemoveAt(linhas.Count - 1);
+        TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, dados = linhas });
+
         Thread.Sleep(1100);
         MariaDB.Executar("DROP TABLE DELTA_DW; CREATE TABLE DELTA_DW (CODIGO DOUBLE, NOME VARCHAR(4000), DATA DATETIME, VALOR DOUBLE)");
         TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, dados = linhas });
         Assert.Equal(new[] { "1|Ana Maria|2024-01-10|5.5", "3|Caio|2024-02-20|", "4|Duda|2024-03-01|2" }, Tabela("DELTA_DW"));
+
+        MariaDB.Executar("INSERT INTO DELTA_DW (CODIGO, NOME, DATA) VALUES (99, 'fora da carga', '2024-05-01')");
+        TelvirenDW.Insert(new { modo = "ano:2024", tabela = "DELTA_DW", campodata = "DATA", chaves = new[] { "codigo" }, delta = false, dados = linhas });
+        Assert.Equal(3, Tabela("DELTA_DW").Length);
     }
 
     [Fact]

@@ -97,13 +97,17 @@ internal class Program
     {
         foreach (Process process in Process.GetProcessesByName("dotnet"))
         {
-            string commandLine = GetCommandLine(process);
-            // Only dotnet processes whose command line contains both the worker name and the value
-            // returned by Init are killed.
-            if (commandLine.Contains("Telviren.Extrator.Worker") && commandLine.Contains(serial))
+            try
             {
-                process.Kill();
+                string commandLine = GetCommandLine(process);
+                // Only dotnet processes whose command line contains both the worker name and the
+                // value returned by Init are killed; one that can't be read is skipped.
+                if (commandLine.Contains("Telviren.Extrator.Worker") && commandLine.Contains(serial))
+                {
+                    process.Kill();
+                }
             }
+            catch { }
         }
     }
     private static void TratarOffline(string serial)

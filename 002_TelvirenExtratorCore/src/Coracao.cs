@@ -74,9 +74,12 @@ namespace Telviren.Extrator.Core
             try
             {
                 Log.Info("Limpando pasta temporária");
-                var di = Path.GetTempPath();
-                // Empties the whole system temp directory, not just files this service created;
-                // one locked file aborts the rest of the sweep through the catch above.
+                // Only the service's own folder inside the system temp directory is emptied. It
+                // becomes the temp directory of this process and of the Compiler and Worker it
+                // starts, so their temporary files go there too.
+                var di = Path.Combine(Path.GetTempPath(), "Telviren");
+                Directory.CreateDirectory(di);
+                Environment.SetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "TMP" : "TMPDIR", di);
                 clearFolder(di);
             }
             catch { }
@@ -86,13 +89,14 @@ namespace Telviren.Extrator.Core
             DirectoryInfo dir = new DirectoryInfo(FolderName);
             foreach (FileInfo fi in dir.GetFiles())
             {
-                // Files go first so that each directory is empty before Delete is called on it.
-                fi.Delete();
+                // Files go first so that each directory is empty before Delete is called on it. A
+                // file in use is skipped and the sweep goes on.
+                try { fi.Delete(); } catch { }
             }
             foreach (DirectoryInfo di in dir.GetDirectories())
             {
                 clearFolder(di.FullName);
-                di.Delete();
+                try { di.Delete(); } catch { }
             }
         }
 
@@ -493,8 +497,8 @@ namespace Telviren.Extrator.Core
             }
             catch (Exception ex)
             {
-                // On failure RodandoAtual keeps the failed job, so AdicionarJobFilaExecucao still
-                // treats that job as running.
+                // The failed job is no longer running, so AdicionarJobFilaExecucao can queue it again.
+                this.RodandoAtual = null;
                 this.FilaRodando = false;
                 Log.Erro("Fila: " + ex.Message);
             }
@@ -563,8 +567,9 @@ namespace Telviren.Extrator.Core
 
                     // Blocks for up to 5 seconds for each dotnet process.
                     var txtcmd = GetCommandLineAsync(x, TimeSpan.FromSeconds(5)).Result;
-                    // A process whose command line can't be read counts as a match and is killed.
-                    if (string.IsNullOrEmpty(txtcmd)) return true; // nao tem como ler a linha de comando, geralmente os processos dotnet nao tem o CommandLine :( 
+                    // A process whose command line can't be read can't be told to be a worker of
+                    // this key, so it is left alone.
+                    if (string.IsNullOrEmpty(txtcmd)) return false;
 
                     try
                     {

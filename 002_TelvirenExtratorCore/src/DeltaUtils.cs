@@ -41,8 +41,9 @@ public class DeltaUtils
         {
             string savedHash = sr.ReadLine();
             string currentHash = CalculateMD5(filePath);
-            // Only the first line of the sidecar is compared, case-insensitively.
-            return savedHash.Equals(currentHash, StringComparison.OrdinalIgnoreCase);
+            // Only the first line of the sidecar is compared, case-insensitively; an empty
+            // sidecar is a mismatch.
+            return savedHash != null && savedHash.Equals(currentHash, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -157,11 +157,13 @@ namespace Telviren.Extrator.Core
                         {
                             // faz verificação de tamanho pra não quebrar tudo
                             var bts = Encoding.UTF8.GetBytes(str);
-                            // The limit is in UTF-8 bytes; cutting in the middle of a multi-byte
-                            // character leaves a replacement character at the end.
+                            // The limit is in UTF-8 bytes; the cut moves back to the start of a
+                            // multi-byte character so no partial character is left at the end.
                             if (bts.Length > fields_size[coluna_indice])
                             { //trunca na mão
-                                str = Encoding.UTF8.GetString(bts, 0, fields_size[coluna_indice]);
+                                int corte = fields_size[coluna_indice];
+                                while (corte > 0 && (bts[corte] & 0xC0) == 0x80) corte--;
+                                str = Encoding.UTF8.GetString(bts, 0, corte);
                             }
                         }
 
@@ -191,9 +193,9 @@ namespace Telviren.Extrator.Core
 
             try
             {
-                // The fast path uses Convert and the current culture; invariant parsing is tried
-                // only if it throws.
-                return Convert.ToDouble(v);
+                // The fast path uses Convert with the invariant culture, so a "." is always the
+                // decimal separator; the NumberStyles.Any parse is tried only if it throws.
+                return Convert.ToDouble(v, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -218,7 +220,7 @@ namespace Telviren.Extrator.Core
 
             try
             {
-                return Convert.ToDecimal(v);
+                return Convert.ToDecimal(v, CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -72,7 +72,7 @@ namespace Telviren.Extrator.Core
                         .Select(z =>
                         {
                             var ls = z.Location.GetMappedLineSpan();
-                            return string.Format("[{0}] ({1}:{2}) - ${3}", z.Severity, ls.Span.Start.Line + 1, ls.Span.Start.Character + 1, z.GetMessage());
+                            return string.Format("[{0}] ({1}:{2}) - {3}", z.Severity, ls.Span.Start.Line + 1, ls.Span.Start.Character + 1, z.GetMessage());
                         })));
                 }
                 JObject msg = new JObject
@@ -193,7 +193,7 @@ namespace Telviren.Extrator.Core
             string caminhoCodigo = Path.GetTempFileName();
             File.WriteAllText(caminhoCodigo, code);
 
-            var p = new Process();
+            using var p = new Process();
 
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
             {
@@ -238,7 +238,7 @@ namespace Telviren.Extrator.Core
                 item.Kill();
             }
 
-            var p = new Process();
+            using var p = new Process();
 
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
             {
@@ -267,9 +267,16 @@ namespace Telviren.Extrator.Core
             {
                 tempoTimeoutProcessHoras = tempoTeste;
             }
-            p.WaitForExit(3600000 * tempoTimeoutProcessHoras);
+            // The error stream is read while the Worker runs, so a full pipe never blocks it.
+            var leituraErro = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(3600000 * tempoTimeoutProcessHoras))
+            {
+                p.Kill(true);
+                p.WaitForExit();
+                throw new Exception("Worker excedeu o tempo limite de " + tempoTimeoutProcessHoras + " hora(s) e foi encerrado. " + leituraErro.Result);
+            }
 
-            string erro = p.StandardError.ReadToEnd();
+            string erro = leituraErro.Result;
             if (!string.IsNullOrEmpty(erro))
             {
                 throw new Exception(erro);

@@ -29,7 +29,12 @@ public class SendTelvirenDW
             }
         }
 
-        driver.Write(dados);
+        try { driver.Write(dados); }
+        catch
+        {
+            System.IO.File.Delete(filePath);
+            throw;
+        }
 
         var totalRows = driver.TotalRows;
 

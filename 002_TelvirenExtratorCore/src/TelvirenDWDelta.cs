@@ -244,24 +244,23 @@ public class TelvirenDWDelta
                 var values = d.Split('|');
                 for (var i = 0; i < Chaves.Length; i++)
                 {
-                    string chaveValue = $"{values[i]}";
+                    object chaveValue = values[i];
 
                     // "NULL" is the marker PreparaValor uses for empty values.
-                    if (chaveValue == "NULL")
+                    if (values[i] == "NULL")
                         chaveValue = null;
 
                     if (fields[Chaves[i]].TIPO == "DATE")
                     {
-                        chaveValue = $"{Helpers.DateFromObject(chaveValue, fields[Chaves[i]])}";
+                        chaveValue = Helpers.DateFromObject(chaveValue, fields[Chaves[i]]);
                     }
                     else if (fields[Chaves[i]].TIPO == "NUMBER")
                     {
-                        chaveValue = $"{Helpers.DoubleFromObject(chaveValue, fields[Chaves[i]])}";
+                        chaveValue = Helpers.DoubleFromObject(chaveValue, fields[Chaves[i]]);
                     }
 
-                    // The raw split string is stored, so the converted chaveValue above is never
-                    // used.
-                    row[Chaves[i]] = values[i];
+                    // The converted value is stored: a date, a number or null for the marker.
+                    row[Chaves[i]] = chaveValue;
                 }
 
                 row[fields.Count] = 3;

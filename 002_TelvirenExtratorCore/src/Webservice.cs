@@ -105,9 +105,10 @@ namespace Telviren.Extrator.Core
             while (true)
             {
                 await Task.Delay(1000);
-                if (wc != null && wc.IsRunning)
+                var cliente = wc;
+                if (cliente != null && cliente.IsRunning)
                 {
-                    wc.Send("ping");
+                    cliente.Send("ping");
                 }
             }
         }
@@ -164,15 +165,16 @@ namespace Telviren.Extrator.Core
                     {
                         // Only JSON objects and JSON strings are parsed, and other text is
                         // ignored. An empty message or a failing command handler throws here, and
-                        // the empty catch discards it.
+                        // the error is logged.
                         if (x.ToString()[0] == '{' || x.ToString()[0] == '\"')
                         {
                             ProcessarMensagem(x.ToString());
                         }
 
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Lib.Log.Erro("Mensagem do hub: " + ex.Message);
                     }
                 });
                 
@@ -219,11 +221,11 @@ namespace Telviren.Extrator.Core
             {
                 throw new Exception("Timeout aguardando dados");
             }
+            _lista = null;
             Request(new Dictionary<string, string>
             {
                 {"rota","getListSchedule" }
             });
-            _lista = null;
             DateTime tm = DateTime.Now;
             int k = 0;
             while (_lista == null)
@@ -255,12 +257,12 @@ namespace Telviren.Extrator.Core
             {
                 throw new Exception("Timeout aguardando dados");
             }
+            _req_hash = null;
             Request(new Dictionary<string, string>
             {
                 {"rota","getList" },
                 {"hash","1"}
             });
-            _req_hash = null;
             DateTime tm = DateTime.Now;
             int k = 0;
             while (_req_hash == null)

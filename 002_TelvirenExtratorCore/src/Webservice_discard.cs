@@ -116,15 +116,16 @@ namespace Telviren.Extrator.Core
                     try
                     {
                         // Only JSON objects and JSON strings are parsed. An empty message or a
-                        // failing handler throws, and the empty catch discards it.
+                        // failing handler throws, and the error is logged.
                         if (x.ToString()[0] == '{' || x.ToString()[0] == '\"')
                         {
                             ProcessarMensagem(x.ToString());
                         }
 
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Lib.Log.Erro("Mensagem do hub: " + ex.Message);
                     }
                 });
                 // Start is not awaited, so _conectando clears before the socket is open, and
@@ -180,11 +181,11 @@ namespace Telviren.Extrator.Core
             {
                 throw new Exception("Timeout aguardando dados");
             }
+            _lista = null;
             Request(new Dictionary<string, string>
             {
                 {"rota","getList" }
             });
-            _lista = null;
             DateTime tm = DateTime.Now;
             int k = 0;
             while (_lista == null)
@@ -215,12 +216,12 @@ namespace Telviren.Extrator.Core
             {
                 throw new Exception("Timeout aguardando dados");
             }
+            _req_hash = null;
             Request(new Dictionary<string, string>
             {
                 {"rota","getList" },
                 {"hash","1"}
             });
-            _req_hash = null;
             DateTime tm = DateTime.Now;
             int k = 0;
             while (_req_hash == null)

@@ -259,7 +259,7 @@ namespace Telviren.Extrator.Core
 
                 string url = BaseUrl + "post";
                 var resp = await url
-                    .WithHeaders(new { content_type = "application/json" })
+                    .WithHeaders(new { content_type = "application/x-www-form-urlencoded" })
                     .PostUrlEncodedAsync(data);
 
                 if (resp.StatusCode == 200)

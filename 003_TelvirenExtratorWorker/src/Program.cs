@@ -113,14 +113,16 @@ namespace Telviren.Extrator.Worker
                 catch (Exception ex)
                 {
                     // The assembly is loaded again here only to list its type names in the
-                    // message, so an assembly that fails to load throws from inside this handler.
-                    var types = Assembly.LoadFrom(pCaminhoDll).GetTypes().Select(z => z.FullName);
+                    // message; if that fails too, the list is left empty and the message kept.
+                    IEnumerable<string> types = new string[0];
+                    try { types = Assembly.LoadFrom(pCaminhoDll).GetTypes().Select(z => z.FullName); } catch { }
                     throw new Exception("Exceção na obtenção do tipo: (Linha " + passo + ") " + ex.Message + " \n " + string.Join("\n", types));
                 }
 
-                // Only a Task that has already faulted by the time Invoke returns is rethrown
-                // here; the task is never awaited, so a later failure inside it goes unnoticed.
+                // The initialisation is waited for before Processar runs, so a failure inside it
+                // is rethrown here.
                 Task<object> initTask = (Task<object>)_initMethod.Invoke(_objSistemaExtrator, new object[] { });
+                Task.WaitAny(initTask);
 
                 if (initTask.IsFaulted || initTask.Exception != null)
                 {

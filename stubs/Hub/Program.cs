@@ -120,7 +120,7 @@ app.MapPost("/command", async (HttpContext ctx) =>
 
 app.MapPost("/post", async (HttpContext ctx) =>
 {
-    // O cliente manda o corpo codificado como formulário, mas com Content-Type application/json.
+    // O cliente manda o corpo codificado como formulário.
     var form = Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(await new StreamReader(ctx.Request.Body).ReadToEndAsync());
     var dados = new JsonObject();
     foreach (var kv in form) dados[kv.Key] = kv.Value.ToString();

@@ -217,9 +217,14 @@ namespace Telviren.Extrator.Core.Drivers
             csvParser.SetDelimiters(delimitador);
             // CSVIterador closes the parser at end of data, so Carregar can run only once per
             // instance.
-            var lstRetorno = new CSVIterador(csvParser, lstDefs).ToList();
-            if (_arquivoADeletar != null && File.Exists(_arquivoADeletar))
-                try { File.Delete(_arquivoADeletar); } catch { }
+            List<object[]> lstRetorno;
+            try { lstRetorno = new CSVIterador(csvParser, lstDefs).ToList(); }
+            finally
+            {
+                // Also when a row fails: the parser is closed so the downloaded file can go.
+                if (_arquivoADeletar != null && File.Exists(_arquivoADeletar))
+                    try { csvParser.Close(); File.Delete(_arquivoADeletar); } catch { }
+            }
 
             return lstRetorno;
         }

@@ -43,8 +43,8 @@ namespace Telviren.Extrator.Core.Drivers
 
                 string[] read = _parser.ReadFields();
                 // With no definitions the row keeps its full width. Otherwise its width is the
-                // field count minus the ignored columns.
-                var retorno = new object[read.Length - totalIgnorar];
+                // field count minus the ignored columns that this line has.
+                var retorno = new object[read.Length - (totalIgnorar == 0 ? 0 : _defs.Count(x => x.Value.Tipo == TipoColuna.Ignorar && x.Key < read.Length))];
 
                 //Customizar das colunas
                 if (_defs.Keys.Count == 0)

@@ -526,9 +526,9 @@ namespace Telviren.Extrator.Core.Drivers
                 throw new Exception("Não é possivel fazer um delta sem chaves");
             }
 
-            // In the delta path the map delegate acts only as a filter. Rows where it returns null
-            // are dropped, and the row itself is passed on, not the delegate's result. When an
-            // unfold delegate is present, the map delegate is ignored.
+            // In the delta path each row is replaced by the map delegate's result, and rows where
+            // it returns null are dropped. When an unfold delegate is present, the map delegate is
+            // ignored.
             if (!temFuncaoUnfold && dlg != null)
             {
                 data = MapearDados(data);
@@ -687,9 +687,10 @@ namespace Telviren.Extrator.Core.Drivers
             {
                 foreach (var linha in tomap)
                 {
-                    if (dlg(linha) != null)
+                    var mapeada = dlg(linha);
+                    if (mapeada != null)
                     {
-                        yield return linha;
+                        yield return mapeada;
                     }
                 }
             }

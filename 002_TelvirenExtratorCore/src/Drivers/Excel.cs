@@ -107,9 +107,10 @@ namespace Telviren.Extrator.Core.Drivers
             }
 
             var dados = new List<object[]>();
-            // Bounds come from the used range, so cells past it are never read.
-            int qtd_linhas = myWorksheet.Dimension.End.Row;
-            int qtd_col = myWorksheet.Dimension.End.Column;
+            // Bounds come from the used range, so cells past it are never read. A sheet with no
+            // cells has no used range and gives no rows.
+            int qtd_linhas = myWorksheet.Dimension?.End.Row ?? 0;
+            int qtd_col = myWorksheet.Dimension?.End.Column ?? 0;
 
             // colunafinal can only narrow the read, never widen it past the used range.
             if (colunafinal > 0)

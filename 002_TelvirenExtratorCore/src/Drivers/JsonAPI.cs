@@ -33,9 +33,9 @@ namespace Telviren.Extrator.Core.Drivers {
                             while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0) {
                                 await memoryStream.WriteAsync(buffer, 0, bytesRead);
                                 totalBytesRead += bytesRead;
-                                // Progress is logged only when the running total lands exactly on
-                                // a megabyte boundary, so some megabytes may go unlogged.
-                                if (totalBytesRead % (1024 * 1024) == 0) {
+                                // Progress is logged each time the running total crosses a
+                                // megabyte boundary.
+                                if (totalBytesRead / (1024 * 1024) > (totalBytesRead - bytesRead) / (1024 * 1024)) {
                                     Log.Info($"Recebidos {totalBytesRead / 1024 / 1024} Mb...");
                                 }
                             }
@@ -94,7 +94,7 @@ namespace Telviren.Extrator.Core.Drivers {
             Log.Info("Carregando dados API");
             try {
                 // Blocks on the request. Only Flurl errors are rewrapped, with the status code.
-                var ret = url.WithTimeout(TimeSpan.FromMinutes(2)).GetJsonAsync<T>(HttpCompletionOption.ResponseContentRead).Result;
+                var ret = url.WithTimeout(TimeSpan.FromMinutes(2)).GetJsonAsync<T>(HttpCompletionOption.ResponseContentRead).GetAwaiter().GetResult();
                 Log.Info("Transformando dados API");
                 return ret;
             } catch (FlurlHttpException ex) {

@@ -31,9 +31,9 @@ namespace Telviren.Extrator.Core.Drivers
         /// <returns>conexão</returns>
         public bool Conectar(string hostname, string database, string user, string password){
             try{
-                // Credentials are placed into the URI without escaping, so reserved characters in
-                // the user or password break parsing.
-                client = new MongoClient("mongodb://" + user + ":" + password + "@" + hostname + "/" + database);
+                // Credentials are escaped, so reserved characters in the user or password keep their
+                // meaning.
+                client = new MongoClient("mongodb://" + Uri.EscapeDataString(user) + ":" + Uri.EscapeDataString(password) + "@" + hostname + "/" + database);
                 var conn = client.GetDatabase(database);
                 Log.Info("Conexão Mongo aberta");
                 _conn = conn;
@@ -67,8 +67,9 @@ namespace Telviren.Extrator.Core.Drivers
         /// Inicia uma transação
         /// </summary>
         public void IniciaTransacao(){
-            // Any previous session reference is overwritten without being ended.
+            // Any previous session is ended before a new one starts.
             _comitado = false;
+            _session?.Dispose();
             _session = client.StartSession();
             try{
                 // Aborting before the start clears any leftover transaction. The error thrown when
@@ -85,6 +86,7 @@ namespace Telviren.Extrator.Core.Drivers
             if(_session == null) throw new Exception("Não há transação iniciada para realizar commit!");
             _session.CommitTransaction();
             _comitado = true;
+            _session.Dispose();
             _session = null;
         }
 
@@ -224,6 +226,7 @@ namespace Telviren.Extrator.Core.Drivers
             // Only an uncommitted open session is aborted. The client is not disposed here.
             if(_session != null && !_comitado){
                 _session.AbortTransaction();
+                _session.Dispose();
                 _session = null;
             }
         }

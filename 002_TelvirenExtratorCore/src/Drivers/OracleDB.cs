@@ -115,6 +115,7 @@ namespace Telviren.Extrator.Core.Drivers
             if (!_Conectado || _conn == null)
                 return;
             _conn.Close();
+            _Conectado = false;
             Telviren.Extrator.Core.Lib.Log.Info("Conexão Oracle encerrada!");
         }
         public bool Executar(string query)
@@ -673,8 +674,8 @@ namespace Telviren.Extrator.Core.Drivers
 
             foreach (var ch in chaves)
             {
-                // Keys are compared upper-cased against the datamart aliases, but are used as
-                // given in the ON clause and in the update-field filter.
+                // Keys are compared upper-cased against the datamart aliases and used as given in
+                // the ON clause.
                 if (!fields.Any(z => z.ALIAS == ch.ToUpper()))
                 {
                     throw new Exception("Erro no upsert. Chaves não existem como campos físicos no datamart!");
@@ -686,7 +687,7 @@ namespace Telviren.Extrator.Core.Drivers
             var strFields = fields.Select(z => z.ALIAS).ToArray();
             // Key columns are left out of the SET list because the MERGE ON columns can't be
             // updated in the same statement.
-            var updateFields = strFields.Where(z => !chaves.Contains(z)).Select(z => "tab." + z + " = m." + z);
+            var updateFields = strFields.Where(z => !chaves.Any(c => c.ToUpper() == z)).Select(z => "tab." + z + " = m." + z);
             var insertFields = strFields.Select(z => "m." + z);
 
             var match = " ON (" + String.Join(" AND ", candidato) + ") WHEN MATCHED THEN UPDATE SET " + String.Join(", ", updateFields) + " WHEN NOT MATCHED THEN INSERT(" + String.Join(", ", strFields) + ") VALUES(" + String.Join(", ", insertFields) + ")";
@@ -762,7 +763,7 @@ namespace Telviren.Extrator.Core.Drivers
                         }
 
                         var strFields = fields.Select(z => z.ALIAS).ToArray();
-                        var updateFields = strFields.Where(z => !chaves.Contains(z)).Select(z => "tab." + z + " = m." + z);
+                        var updateFields = strFields.Where(z => !chaves.Any(c => c.ToUpper() == z)).Select(z => "tab." + z + " = m." + z);
                         var insertFields = strFields.Select(z => "m." + z);
 
                         var match = " ON (" + String.Join(" AND ", candidato) + ") WHEN MATCHED THEN UPDATE SET " + String.Join(", ", updateFields) + " WHEN NOT MATCHED THEN INSERT(" + String.Join(", ", strFields) + ") VALUES(" + String.Join(", ", insertFields) + ")";

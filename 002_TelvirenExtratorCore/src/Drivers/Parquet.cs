@@ -67,12 +67,11 @@ namespace Telviren.Extrator.Core.Drivers
         public delegate void dlg_low_level(ParquetRowGroupWriter groupWriter);
         /// <summary>
         /// Writes exactly one row group with the schema from SetParquetSchema, which must be set
-        /// first. OpenOrCreate does not truncate, so a longer existing file keeps its trailing
-        /// bytes.
+        /// first. An existing file is replaced.
         /// </summary>
         internal void LowLevelWrite(dlg_low_level dlg)
         {
-            using (var fileStream = new FileStream(ParquetFile, FileMode.OpenOrCreate, FileAccess.Write))
+            using (var fileStream = new FileStream(ParquetFile, FileMode.Create, FileAccess.Write))
             {
                 var parquetWriter = ParquetWriter.CreateAsync(_parquetSchema, fileStream, new ParquetOptions { CompressionMethod = CompressionMethod.Gzip, CompressionLevel = CompressionLevel.Optimal }).Result;
 
@@ -116,9 +115,8 @@ namespace Telviren.Extrator.Core.Drivers
 
         public ParquetSchema WriteFromClass<T>(IEnumerable<T> lista) where T : new()
         {
-            // OpenOrCreate does not truncate, so writing over a larger existing file leaves stale
-            // bytes after the new data.
-            using (var fileStream = new FileStream(ParquetFile, FileMode.OpenOrCreate, FileAccess.Write))
+            // An existing file is replaced, so no stale bytes follow the new data.
+            using (var fileStream = new FileStream(ParquetFile, FileMode.Create, FileAccess.Write))
             {
                 var task = ParquetSerializer.SerializeAsync(lista, fileStream);
 
@@ -166,8 +164,8 @@ namespace Telviren.Extrator.Core.Drivers
                         {
                             var data__ = _data[i];
                             // Extra fields whose type is not double or DateTime fall into the
-                            // string branch when buffered. They get no branch when a group is
-                            // written, so their column is never written.
+                            // string branch when buffered, and are converted back to their own
+                            // type when a group is written.
                             var tipo = schema[i].ClrType;
 
                             if (tipo == typeof(double))
@@ -235,6 +233,10 @@ namespace Telviren.Extrator.Core.Drivers
                                     {
                                         await groupWriter.WriteAsync<double>(_schema, dadosNumber[col].ToArray());
                                     }
+                                    else
+                                    {
+                                        await EscreverConvertido(groupWriter, _schema, dadosString[col]);
+                                    }
 
                                     col++;
                                 }
@@ -274,6 +276,10 @@ namespace Telviren.Extrator.Core.Drivers
                                 else if (_schema.ClrType == typeof(double))
                                 {
                                     await groupWriter.WriteAsync<double>(_schema, dadosNumber[col].ToArray());
+                                }
+                                else
+                                {
+                                    await EscreverConvertido(groupWriter, _schema, dadosString[col]);
                                 }
 
                                 col++;
@@ -424,12 +430,12 @@ namespace Telviren.Extrator.Core.Drivers
                                 }
                                 else 
                                 {
-                                    // Cast to object[]. For string columns this works through
-                                    // array covariance on string[].
-                                    var _data = (object[])columns[c].Data;
+                                    // Strings and other types (int?[], long?[], ...) are read
+                                    // through Array, so value-type arrays work too.
+                                    var _data = columns[c].Data;
 
                                     if (_data != null && _data.Length > j)
-                                        data[c] = _data[j];
+                                        data[c] = _data.GetValue(j);
                                     else
                                         data[c] = null;
                                     
@@ -469,10 +475,34 @@ namespace Telviren.Extrator.Core.Drivers
             { var a = new DateTime?[n]; rowGroupReader.ReadAsync<DateTime>(campo, a).AsTask().Wait(); dados = a; }
             else if (campo.ClrType == typeof(DateTime))
             { var a = new DateTime[n]; rowGroupReader.ReadAsync<DateTime>(campo, a).AsTask().Wait(); dados = a; }
-            else
+            else if (campo.ClrType == typeof(string))
             { var a = new string[n]; rowGroupReader.ReadAsync(campo, a).AsTask().Wait(); dados = a; }
+            else
+                dados = (Array)typeof(ParquetDriver).GetMethod(nameof(LerTipado), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .MakeGenericMethod(campo.ClrType).Invoke(null, new object[] { rowGroupReader, campo, n });
             return new ColunaLida { Field = campo, Data = dados };
         }
+
+        /// <summary>
+        /// Lê uma coluna de outro tipo de valor (int, long, decimal...) como T?[].
+        /// </summary>
+        private static Array LerTipado<T>(ParquetRowGroupReader rowGroupReader, DataField campo, int n) where T : struct
+        {
+            var a = new T?[n];
+            rowGroupReader.ReadAsync<T>(campo, a).AsTask().Wait();
+            return a;
+        }
+
+        /// <summary>
+        /// Escreve um campo extra de outro tipo de valor (int, long, decimal...) a partir do texto
+        /// guardado no buffer; texto vazio vira nulo.
+        /// </summary>
+        private static Task EscreverConvertido(ParquetRowGroupWriter groupWriter, DataField campo, List<string> valores)
+            => (Task)typeof(ParquetDriver).GetMethod(nameof(EscreverTipado), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .MakeGenericMethod(campo.ClrType).Invoke(null, new object[] { groupWriter, campo, valores });
+
+        private static Task EscreverTipado<T>(ParquetRowGroupWriter groupWriter, DataField campo, List<string> valores) where T : struct
+            => groupWriter.WriteAsync<T>(campo, valores.Select(v => v == string.Empty ? (T?)null : (T)Convert.ChangeType(v, typeof(T))).ToArray());
 
 
     }

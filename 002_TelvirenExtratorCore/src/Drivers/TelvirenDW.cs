@@ -255,14 +255,14 @@ namespace Telviren.Extrator.Core.Drivers
             
 
             if(map != null){
-                // A map only filters here: rows it maps to null are dropped, but the original row
-                // is kept, not the mapped result. "mapmany" is used only when "map" is absent.
-                origem = origem.Where(b => map(b) != null);
+                // Each row is replaced by what the map returns, and rows it maps to null are
+                // dropped. "mapmany" is used only when "map" is absent.
+                origem = origem.Select(b => map(b)).Where(b => b != null);
             }else if(map_unfold != null){
                 origem = origem.SelectMany(b => map_unfold(b) ?? Enumerable.Empty<object[]>());
             }
             
-            if(chaves != null && chaves.Length >= 1){ //Delta
+            if(doDelta && chaves != null && chaves.Length >= 1){ //Delta
                 var c = new TelvirenDWDelta(new TelvirenDWDeltaParameters(){
                     Delete = delwhere,
                     Tabela = tabela,

@@ -93,10 +93,10 @@ namespace Telviren.Extrator.Core.Drivers
         }
         public void Desconectar()
         {
-            // Closes the connection but leaves _Conectado true, so later calls pass the connected
-            // check and fail in the ODBC layer instead.
+            // Later calls fail the connected check until Conectar runs again.
             if (!_Conectado || _conn == null) { return; }
             _conn.Close();
+            _Conectado = false;
         }
         /// <summary>
         /// Executa a query em SQL dada e retorna um iterador sobre as linhas.

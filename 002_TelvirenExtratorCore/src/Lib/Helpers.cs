@@ -189,17 +189,17 @@ namespace Telviren.Extrator.Core.Lib
         }
 
         /// <summary>
-        /// Runs the checks in this order: numbers, string lengths, dates, then column count.
-        /// Because the count check runs last, a row wider than the model fails first with an index
-        /// error in one of the earlier checks.
+        /// Runs the checks in this order: column count, numbers, string lengths, then dates.
+        /// Because the count check runs first, a row wider than the model gets the column-count
+        /// message, not an index error from the other checks.
         /// </summary>
         [Obsolete("Função antiga")]
         public static void VerificaPossiveisProblemas(IEnumerable<object[]> tabela, bool showLinha = false)
         {
+            VerificarErroQtdeColunas(tabela, showLinha);
             VerificarErroInvalidNumber(tabela, showLinha);
             VerificarErroValueTooLong(tabela, showLinha);
             VerificarErroInvalidDateTime(tabela, showLinha);
-            VerificarErroQtdeColunas(tabela, showLinha);
         }
 
         [Obsolete("Função antiga")]

@@ -109,13 +109,16 @@ namespace Telviren.Extrator.Core.Lib
             try
             {
                 // The normalized mode is not used by the size calculation. The sum covers every
-                // snapshot for this ETL whatever its prefix or hash, and any failure reports 0.
+                // snapshot for this ETL whatever its custom prefix or hash (a digit just before
+                // the ETL id means another ETL), and any failure reports 0.
                 modo = modo.ToLowerInvariant().Replace(":", "");
                 string deltaRoot = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Delta");
                 if (!Directory.Exists(deltaRoot))
                     Directory.CreateDirectory(deltaRoot);
 
-                return Directory.GetFiles(deltaRoot, $"tp{Webservice_old.GetEtlID()}*.pb.gz")
+                var nome = new System.Text.RegularExpressions.Regex(@"^tp(.*\D)?" + Webservice_old.GetEtlID() + "_");
+                return Directory.GetFiles(deltaRoot, "tp*.pb.gz")
+                                .Where(x => nome.IsMatch(Path.GetFileName(x)))
                                 .Sum(x => new FileInfo(x).Length);
             }
             catch { return 0; }
@@ -709,8 +712,8 @@ namespace Telviren.Extrator.Core.Lib
                     if (!HashAreEqual(linhaAntiga.Hash, hash))
                     {
                         Alteracoes.Add(t);
-                        // The snapshot entry is updated in place when a row changes, but it is
-                        // replaced again after the loop by the entry for the current extraction.
+                        // The snapshot entry is updated in place when a row changes, and replaced
+                        // again after the loop by the entry for the current extraction.
                         delta[key].Data = dlg_Extra_Data?.Invoke(t);
                         delta[key].Hash = hash;
                     }
@@ -724,6 +727,7 @@ namespace Telviren.Extrator.Core.Lib
                     {
                         Date = x.Value,
                         Hash = hash,
+                        Data = dlg_Extra_Data?.Invoke(t),
                     });
             }
 
@@ -731,8 +735,7 @@ namespace Telviren.Extrator.Core.Lib
             foreach (var kv in dctAtualDuplicates)
             {
                 // Every key extracted in the window overwrites its snapshot entry, so the saved
-                // hash matches the current row even when it was unchanged. Entries written here
-                // carry no extra data; it stays null until the row changes again.
+                // hash and extra data match the current row even when it was unchanged.
                 delta[kv.Key] = kv.Value;
             }
 
