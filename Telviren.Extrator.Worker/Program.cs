@@ -22,16 +22,16 @@ namespace Telviren.Extrator.Worker
             Log.setLogCallback((tp, x) => {
 
 
-                // Severity -1 prints on dark red and 1 on dark green, then the original background
-                // is restored; any other value prints uncoloured.
-                switch ((int)tp)
+                // Erro prints on dark red and Sucesso on dark green, then the original background
+                // is restored; any other type prints uncoloured.
+                switch (tp)
                 {
-                    case -1:
+                    case Log.EnumLog.Erro:
                         Console.BackgroundColor = ConsoleColor.DarkRed;
                         Console.WriteLine(x);
                         Console.BackgroundColor = defaultBackgroundColor;
                         break;
-                    case 1:
+                    case Log.EnumLog.Sucesso:
                         Console.BackgroundColor = ConsoleColor.DarkGreen;
                         Console.WriteLine(x);
                         Console.BackgroundColor = defaultBackgroundColor;
@@ -46,9 +46,9 @@ namespace Telviren.Extrator.Worker
             });
 
             
-            string pCodLoja;
-            int pCodSistema;
-            string pId;
+            string pGuid;
+            int pIdExtrator;
+            string pParametro;
             string pCaminhoDll;
             string pCodigoSerial;
 
@@ -59,9 +59,9 @@ namespace Telviren.Extrator.Worker
                 //Para o caso de ter acentuação em caracteres nomes de campos, usar o código:
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-                pCodLoja = args[0];
-                pCodSistema = Convert.ToInt32(args[1]);
-                pId = args[2];
+                pGuid = args[0];
+                pIdExtrator = Convert.ToInt32(args[1]);
+                pParametro = args[2];
                 pCaminhoDll = args[3];
                 pCodigoSerial = args[4];
             }
@@ -79,7 +79,7 @@ namespace Telviren.Extrator.Worker
                 
                 Webservice_old.SetSerial(pCodigoSerial);
                 Webservice_old.SetDll(pCaminhoDll.Replace(".dll", ""));
-                Webservice_old.SalvarInicio(pCodLoja, pCodSistema, pId);
+                Webservice_old.SalvarInicio(pGuid, pIdExtrator, pParametro);
 
                 object _objSistemaExtrator = null;
                 MethodInfo _initMethod = null;
@@ -100,7 +100,7 @@ namespace Telviren.Extrator.Worker
                     // The constructor receives a single object[] of two slots, the first
                     // explicitly null and the second left at its default.
                     object[] parametros = new object[2];
-                    parametros[0] = (object)null;
+                    parametros[0] = null;
 
                     passo++;
                     _objSistemaExtrator = Activator.CreateInstance(_typeSistemaExtrator, new object[] { parametros });
@@ -129,16 +129,16 @@ namespace Telviren.Extrator.Worker
                     throw initTask.Exception;
                 }
 
-                _processarMethod.Invoke(_objSistemaExtrator, new object[] { pId });
+                _processarMethod.Invoke(_objSistemaExtrator, new object[] { pParametro });
 
                 // Connections are closed before reading the row total, so the count covers
                 // everything the job processed.
                 PoolConexoes.FecharTudo();
                 int contador = PoolConexoes.GetTotalRows();
                 long memoria = Process.GetCurrentProcess().PrivateMemorySize64;
-                long deltaSize = Delta.GetDeltaSize(pId);
+                long deltaSize = Delta.GetDeltaSize(pParametro);
 
-                Webservice_old.SalvarSucesso(pCodLoja, pCodSistema, pId, "true", (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds, contador, memoria, deltaSize);
+                Webservice_old.SalvarSucesso(pGuid, pIdExtrator, pParametro, "true", (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds, contador, memoria, deltaSize);
             }
             catch (Exception ex)
             {
@@ -176,7 +176,7 @@ namespace Telviren.Extrator.Worker
                     exceptions = new Exception[] { ex };
                 }
                 Console.WriteLine(string.Join("\n", exceptions.Select(z => z.Message)));
-                Webservice_old.SalvarErro(pCodLoja, pCodSistema, pId, exceptions, (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds);
+                Webservice_old.SalvarErro(pGuid, pIdExtrator, pParametro, exceptions, (long)DateTime.Now.Subtract(DataInicio).TotalMilliseconds);
             }
 
             // The short pause comes before the forced exit, which also ends any background threads
