@@ -302,31 +302,31 @@ namespace Telviren.Extrator.Core.Lib
         {
             int chunkSize = 1000;
 
-            string[][] @in = Exclusoes.Select((s, index) => new { s, index }).GroupBy(s => s.index / chunkSize)
+            string[][] lotes = Exclusoes.Select((s, index) => new { s, index }).GroupBy(s => s.index / chunkSize)
                             .Select(g => g.Select(t => t.s).ToArray()).ToArray();
-            int insertado = 0;
+            int excluidos = 0;
 
-            foreach (string[] dmgbdi in @in)
+            foreach (string[] lote in lotes)
             {
-                insertado += dmgbdi.Length;
-                Log.Info("Excluindo " + insertado.ToString("N0") + " de " + Exclusoes.Count.ToString("N0"));
-                var clean = new string[dmgbdi.Length];
-                int ins = 0;
-                foreach (string abc in dmgbdi)
+                excluidos += lote.Length;
+                Log.Info("Excluindo " + excluidos.ToString("N0") + " de " + Exclusoes.Count.ToString("N0"));
+                var clean = new string[lote.Length];
+                int pos = 0;
+                foreach (string chave in lote)
                 {
-                    clean[ins] = abc == null ? "" : abc;
-                    ins++;
+                    clean[pos] = chave == null ? "" : chave;
+                    pos++;
                 }
                 // Keys already come as SQL literals from PreparaValor. A null entry becomes an
                 // empty string, which leaves a blank in the IN list.
-                string aaa = $"DELETE FROM {Tabela} WHERE \"{Field}\" IN ({string.Join(" , ", clean)})";
+                string sql = $"DELETE FROM {Tabela} WHERE \"{Field}\" IN ({string.Join(" , ", clean)})";
                 try
                 {
-                    Destino.Executar(aaa);
+                    Destino.Executar(sql);
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception($"Erro ao executar: ({ex.Message}) {aaa}");
+                    throw new Exception($"Erro ao executar: ({ex.Message}) {sql}");
                 }
             }
         }
@@ -340,17 +340,17 @@ namespace Telviren.Extrator.Core.Lib
             }
             // A exclusão com chave composta é feita em lotes de 100, pois gera select união.
             int chunkSize = 100;
-            string[][] @in = Exclusoes
+            string[][] lotes = Exclusoes
                 .Select((s, index) => new { s, index })
                 .GroupBy(s => s.index / chunkSize)
                 .Select(g => g.Select(t => t.s).ToArray())
                 .ToArray();
 
-            int insertado = 0;
-            foreach (string[] dmgbdi in @in)
+            int excluidos = 0;
+            foreach (string[] lote in lotes)
             {
-                insertado += dmgbdi.Length;
-                Log.Info($"Excluindo {insertado.ToString("N0")} de {Exclusoes.Count.ToString("N0")}");
+                excluidos += lote.Length;
+                Log.Info($"Excluindo {excluidos.ToString("N0")} de {Exclusoes.Count.ToString("N0")}");
                 // no banco oracle tenho o nome dos campos.
                 List<string> projection = new List<string>();
                 int campoAtual = 0;
@@ -361,7 +361,7 @@ namespace Telviren.Extrator.Core.Lib
                 }
                 List<string> valor = new List<string>();
 
-                foreach (string linha in dmgbdi)
+                foreach (string linha in lote)
                 {
                     // A key split into a different number of values than the key fields is
                     // rejected rather than deleting on a partial match.
@@ -745,17 +745,17 @@ namespace Telviren.Extrator.Core.Lib
             // The deletion candidates are snapshot rows dated inside the window, plus any row the
             // delete filter accepts from its extra data. A filter-selected row outside the window
             // is deleted whenever its key was not extracted this run.
-            foreach (var dltlnr in GetTemporalList(delta))
+            foreach (var linhaDelta in GetTemporalList(delta))
             {
                 qtde++;
                 if (qtde % 100_000 == 0)
                     Log.Info("Verificando exclusões " + qtde.ToString("N0"));
-                if (WillRunDelete && !dctAtualDuplicates.ContainsKey(dltlnr.Key))
+                if (WillRunDelete && !dctAtualDuplicates.ContainsKey(linhaDelta.Key))
                 {
-                    Exclusoes.Add(dltlnr.Key);
+                    Exclusoes.Add(linhaDelta.Key);
                     // The deletion list is built from a copy, so removing the key from the
                     // snapshot while looping is allowed.
-                    delta.Remove(dltlnr.Key);
+                    delta.Remove(linhaDelta.Key);
                 }
             }
             return delta; // Que deverá ser persistido no término
