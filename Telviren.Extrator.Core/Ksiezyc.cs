@@ -114,7 +114,7 @@ namespace Telviren.Extrator.Core
         public static void RunJob(Models.ExtratorModelProgramacao programacao)
         {
             string nomeDll = null;
-            string guidExtacao = Guid.NewGuid().ToString("N");
+            string guidExtracao = Guid.NewGuid().ToString("N");
 
             try
             {
@@ -127,7 +127,6 @@ namespace Telviren.Extrator.Core
                     }
                 }
 
-                _ = DateTime.Now;
                 nomeDll = GerarNomeDLL(programacao.Pai.ID, programacao.Pai.Source);
 
                 string caminhoDLL = dllDir + nomeDll;
@@ -153,7 +152,7 @@ namespace Telviren.Extrator.Core
                 }
 
                 Log.Info("Executando " + programacao.Pai.Descricao + " (" + programacao.Parametro + ")", true, false);
-                RodarDLL(guidExtacao, programacao.Pai.DLL, programacao.Pai.ID, programacao.Parametro, Webservice.GetSerial());
+                RodarDLL(guidExtracao, programacao.Pai.DLL, programacao.Pai.ID, programacao.Parametro, Webservice.GetSerial());
 
                 Internals.PoolConexoes.FecharTudo();
                 GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
@@ -161,14 +160,14 @@ namespace Telviren.Extrator.Core
             catch (Exception ex)
             {
                 Log.Erro("ETL " + programacao.Pai.Descricao + " - " + programacao.Parametro + ": " + ex.Message, true);
-                Webservice.SalvarErro(guidExtacao, programacao.Pai.ID, programacao.Parametro, ex);
+                Webservice.SalvarErro(guidExtracao, programacao.Pai.ID, programacao.Parametro, ex);
             }
         }
 
-        private static string GerarNomeDLL(int iD, string codigo)
+        private static string GerarNomeDLL(int id, string codigo)
         {
             var hash = ComputeSha256Hash(codigo);
-            return iD.ToString() + "_" + hash + ".dll";
+            return id.ToString() + "_" + hash + ".dll";
         }
         private static string ComputeSha256Hash(string rawData)
         {
@@ -231,7 +230,7 @@ namespace Telviren.Extrator.Core
             return erro;
         }
 
-        private static void RodarDLL(string guidExtacao, string dLL, int iD, string parametro, string serial)
+        private static void RodarDLL(string guidExtracao, string dll, int id, string parametro, string serial)
         {
             foreach (var item in Process.GetProcessesByName("Telviren.Extrator.Worker"))
             {
@@ -243,17 +242,17 @@ namespace Telviren.Extrator.Core
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux))
             {
                 p.StartInfo.FileName = "dotnet";
-                var lParams = new string[] { guidExtacao, iD.ToString(), parametro, dLL, serial };
+                var lParams = new string[] { guidExtracao, id.ToString(), parametro, dll, serial };
                 Console.WriteLine(string.Join(", ", lParams.Select(z => "\"" + z.Replace("\"", "\\\"") + "\"")));
 
-                var lParams2 = new string[] { Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + pS + "Telviren.Extrator.Worker.dll", guidExtacao, iD.ToString(), parametro, dLL, serial };
+                var lParams2 = new string[] { Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + pS + "Telviren.Extrator.Worker.dll", guidExtracao, id.ToString(), parametro, dll, serial };
                 foreach (var arg in lParams2) { p.StartInfo.ArgumentList.Add(arg); }
             }
             else
             {
                 p.StartInfo.FileName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + pS + "Telviren.Extrator.Worker.exe";
 
-                var lParams = new string[] { guidExtacao, iD.ToString(), parametro, dLL, serial };
+                var lParams = new string[] { guidExtracao, id.ToString(), parametro, dll, serial };
                 foreach (var arg in lParams) { p.StartInfo.ArgumentList.Add(arg); }
             }
 

@@ -299,18 +299,18 @@ namespace Telviren.Extrator.Core
         {
             return _serial;
         }
-        public static void SalvarInicio(string guid, int iD, string parametro)
+        public static void SalvarInicio(string guid, int id, string parametro)
         {
             Request(new Dictionary<string, string>
             {
                 { "rota","start" },
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()}
+                {"idextr",id.ToString()}
             });
         }
 
-        public static void SalvarSucesso(string guid, int iD, string parametro, string msg, long totalMilliseconds)
+        public static void SalvarSucesso(string guid, int id, string parametro, string msg, long totalMilliseconds)
         {
             Request(new Dictionary<string, string>
             {
@@ -318,12 +318,12 @@ namespace Telviren.Extrator.Core
                 {"sucesso", msg},
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()},
+                {"idextr",id.ToString()},
                 {"dur",totalMilliseconds.ToString()}
             });
         }
 
-        public static void SalvarErro(string guid, int iD, string parametro, Exception ex)
+        public static void SalvarErro(string guid, int id, string parametro, Exception ex)
         {
             var msg = ex.Message;
             var stack = ex.StackTrace.ToString();
@@ -333,7 +333,7 @@ namespace Telviren.Extrator.Core
                 {"erro", msg},
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()},
+                {"idextr",id.ToString()},
                 {"stack",stack}
             });
         }

@@ -258,18 +258,18 @@ namespace Telviren.Extrator.Core
         {
             return _serial;
         }
-        public static void SalvarInicio(string guid, int iD, string parametro)
+        public static void SalvarInicio(string guid, int id, string parametro)
         {
             Request(new Dictionary<string, string>
             {
                 { "rota","start" },
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()}
+                {"idextr",id.ToString()}
             });
         }
 
-        public static void SalvarSucesso(string guid, int iD, string parametro, string msg, long totalMilliseconds)
+        public static void SalvarSucesso(string guid, int id, string parametro, string msg, long totalMilliseconds)
         {
             Request(new Dictionary<string, string>
             {
@@ -277,7 +277,7 @@ namespace Telviren.Extrator.Core
                 {"sucesso", msg},
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()},
+                {"idextr",id.ToString()},
                 {"dur",totalMilliseconds.ToString()}
             });
         }
@@ -286,7 +286,7 @@ namespace Telviren.Extrator.Core
         /// Messages and stack traces are joined with "|-|" in the same order, so the nth message
         /// matches the nth stack; two exceptions give "A|-|B".
         /// </summary>
-        public static void SalvarErro(string guid, int iD, string parametro, Exception[] ex)
+        public static void SalvarErro(string guid, int id, string parametro, Exception[] ex)
         {
             var msg = string.Join("|-|", ex.Select(z => z.Message));
             var stack = string.Join("|-|", ex.Select(z => z.StackTrace));
@@ -296,7 +296,7 @@ namespace Telviren.Extrator.Core
                 {"erro", msg},
                 {"parametro", parametro},
                 {"guid",guid },
-                {"idextr",iD.ToString()},
+                {"idextr",id.ToString()},
                 {"stack",stack}
             });
         }

@@ -143,14 +143,14 @@ namespace Telviren.Extrator.Core
             PostData(new Dictionary<string, string>() { { "log", texto } });
         }
 
-        public static void SalvarInicio(string guid, int iD, string parametro)
+        public static void SalvarInicio(string guid, int id, string parametro)
         {
-            etl_id = iD;
+            etl_id = id;
             _ = PostData(new Dictionary<string, string>() {
                 { "start", "1"},
                 {"guid", guid },
                 {"parametro", parametro },
-                {"idextr", iD.ToString() }
+                {"idextr", id.ToString() }
             }).Result;
         }
 
@@ -229,14 +229,14 @@ namespace Telviren.Extrator.Core
             else
                 extraData.Add(key, value);
         }
-        public static void SalvarSucesso(string guid, int iD, string parametro, string msg, long totalMilliseconds, int rows, long memoria, long deltaSize)
+        public static void SalvarSucesso(string guid, int id, string parametro, string msg, long totalMilliseconds, int rows, long memoria, long deltaSize)
         {
-            Console.WriteLine($"Salvando extração bem sucedida do extrator {iD} com carga {parametro}");
+            Console.WriteLine($"Salvando extração bem sucedida do extrator {id} com carga {parametro}");
             _ = PostData(new Dictionary<string, string>() {
                 { "sucesso", msg},
                 {"guid", guid },
                 {"parametro", parametro },
-                {"idextr", iD.ToString() },
+                {"idextr", id.ToString() },
                 {"dur", totalMilliseconds.ToString() },
                 {"rows", rows.ToString() },
                 { "deltasize", deltaSize.ToString()},
@@ -281,7 +281,7 @@ namespace Telviren.Extrator.Core
             }
         }
 
-        public static void SalvarErro(string guid, int iD, string parametro, Exception[] ex, long tempo)
+        public static void SalvarErro(string guid, int id, string parametro, Exception[] ex, long tempo)
         {
             // Messages and stack traces are joined in the same order, so line n of each describes
             // the same exception.
@@ -295,7 +295,7 @@ namespace Telviren.Extrator.Core
                 {"stack", stackErros},
                 {  "dur", tempo.ToString()},
                 { "parametro", parametro },
-                {"idextr", iD.ToString() }
+                {"idextr", id.ToString() }
             }).Result;
         }
 
