@@ -13,7 +13,6 @@ using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using d = Newtonsoft.Json.Linq;
 using Thread = System.Threading.Thread;
 
 namespace Telviren.Extrator.Core

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Linq;
 using System.Globalization;
-using static Npgsql.PostgresTypes.PostgresCompositeType;
 using System.Runtime.CompilerServices;
 using Parquet.Schema;
 using ProtoBuf;
