@@ -55,12 +55,12 @@ internal class Program
         {
             coracao.SetSerial(serial);
         }
-        string cmdline = coracao.Init(null);
+        string chave = coracao.Init(null);
         // A job is queued only when exactly three arguments are given.
         if (args.Length == 3)
             coracao.AdicionarJobFilaExecucao(args[1], args[2], true, true);
         Log.Info("Container iniciado!", true);
-        TratarOffline(cmdline);
+        TratarOffline(chave);
         while (true)
         {
             // Restarts once more than 180 seconds have passed since Webservice.LastTick; the check
@@ -70,7 +70,7 @@ internal class Program
                 Log.Info("Servidor sem conexão a 3 minutos, reiniciando container", true);
                 // Worker processes are killed before exiting so that the restarted container does
                 // not find them still running.
-                KillAllWorkers(cmdline);
+                KillAllWorkers(chave);
                 Environment.Exit(0);
             }
             Thread.Sleep(5000);
@@ -101,7 +101,7 @@ internal class Program
             {
                 string commandLine = GetCommandLine(process);
                 // Only dotnet processes whose command line contains both the worker name and the
-                // value returned by Init are killed; one that can't be read is skipped.
+                // access key are killed; one that can't be read is skipped.
                 if (commandLine.Contains("Telviren.Extrator.Worker") && commandLine.Contains(serial))
                 {
                     process.Kill();

@@ -206,7 +206,7 @@ namespace Telviren.Extrator.Core
                     Webservice.RegistrarMetodo("restart", (obj) =>
                     {
                         Log.Info("Reiniciando ETL");
-                        this.RecarregarSerce("");
+                        this.RecarregarServico("");
                     });
                 }
 
@@ -285,7 +285,7 @@ namespace Telviren.Extrator.Core
                         var hashatual = Webservice.HabemosNovoExtrator();
                         // A reload takes the place of the heartbeat for that cycle.
                         if (hashatual != null)
-                            this.RecarregarSerce(hashatual);
+                            this.RecarregarServico(hashatual);
                         else
                             Webservice.HeartBeat(this.Fila);
                     }
@@ -574,8 +574,7 @@ namespace Telviren.Extrator.Core
                     {
                         // Only dotnet processes whose command line contains this access key are
                         // chosen.
-                        var sobrou = txtcmd.Contains(serial);
-                        return sobrou;
+                        return txtcmd.Contains(serial);
                     }
                     catch (Exception ex)
                     {
@@ -627,7 +626,7 @@ namespace Telviren.Extrator.Core
 
         }
 
-        private void RecarregarSerce(string novoHash)
+        private void RecarregarServico(string novoHash)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {

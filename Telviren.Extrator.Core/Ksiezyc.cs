@@ -43,8 +43,7 @@ namespace Telviren.Extrator.Core
             opt = opt.AddImports("System.Linq");
             opt = opt.AddImports("System.Collections.Generic");
 
-            var script = CSharpScript.Create(code, opt, null, assemblyLoader);
-            return script;
+            return CSharpScript.Create(code, opt, null, assemblyLoader);
         }
 
         public static string Compile(string codePath, string dllPath)
